@@ -63,4 +63,32 @@ internal static class ChamadaNativa
         }
         finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(texto); }
     }
+
+    // Grava uma cópia do valor no caminho; devolve a alça do nó, em 8 bytes.
+    public static unsafe ulong Set(Bindings dados, string caminho, TypedValue valor)
+    {
+        // o texto do caminho vai em memória nativa, liberada ao fim da chamada
+        var texto = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(caminho);
+        try
+        {
+            // ReadOnlySpan<char>: ponteiro do texto e tamanho
+            var g = stackalloc byte[16];
+            *(nint*)g = texto;
+            *(int*)(g + 8) = caminho.Length;
+
+            // nenhuma opção de nó nem de gravação
+            NodeFlags opcoesNo = 0;
+            SetFlags opcoesSet = 0;
+            var args = stackalloc void*[4];
+            args[0] = g;
+            args[1] = IL2CPP.Il2CppObjectBaseToPtrNotNull(valor);
+            args[2] = &opcoesNo;
+            args[3] = &opcoesSet;
+
+            var alca = Chamar(MetodoSet, dados, args);
+            GC.KeepAlive(valor); // o jogo só conhece o valor pela alça crua até aqui
+            return alca;
+        }
+        finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(texto); }
+    }
 }

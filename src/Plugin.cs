@@ -28,6 +28,7 @@ namespace Matchday
         internal static ConfigEntry<float> CfgTamanho;
         internal static ConfigEntry<float> CfgX;
         internal static ConfigEntry<float> CfgY;
+        /// Pasta graphics escolhida no config (vazia = a pasta padrão em Documentos).
         internal static ConfigEntry<string> CfgGraphics;
         internal static ConfigEntry<SomGol> CfgSom;
         internal static ConfigEntry<int> CfgVolume;

@@ -49,7 +49,7 @@ internal static class Valor
     public static string? Limpar(string? texto)
     {
         if (string.IsNullOrEmpty(texto)) return texto;
-        if (texto.IndexOf('\u0002') >= 0) return Regex.Replace(texto, "\u0002[^\u0002\u0001]*\u0001", "$1").Trim('\u0001');
+        if (texto.IndexOf('\u0002') >= 0) return Regex.Replace(texto, "\u0002([^\u0002\u0001]*)\u0001", "$1").Trim('\u0001');
         if (texto.Length < 16
             || !(texto.StartsWith("AwAAAC") || texto.StartsWith("BAAAAC") || texto.StartsWith("AgAAAC")
                  || texto.StartsWith("AQAAAC") || texto.StartsWith("BQAAAC"))) return texto;
