@@ -6,6 +6,7 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
@@ -43,7 +44,6 @@ static class Program
 
         // The loader: paths from DIR, then the plugin type of the plugin's assembly, created and loaded.
         Paths.SetRoot(raiz);
-        Directory.CreateDirectory(Paths.ConfigPath);
         var tipo = typeof(Matchday.Plugin).Assembly.GetTypes()
             .First(t => typeof(BasePlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
         Console.WriteLine($"[host] loader: {tipo.FullName} from {Path.GetDirectoryName(tipo.Assembly.Location)}, BepInEx {raiz}");
@@ -95,7 +95,7 @@ static class Program
 
     static void Etapa(JsonElement e, BindingSubsystem dados, Panel painel)
     {
-        Console.WriteLine("[host] " + e.GetRawText());
+        Console.WriteLine("[host] " + JsonSerializer.Serialize(e, Compacto));
         if (e.TryGetProperty("set", out var set))
         {
             if (dados == null) throw new InvalidOperationException("'set' before the data system exists (dataAt)");
@@ -112,6 +112,8 @@ static class Program
         if (e.TryGetProperty("dump", out var dump) && dump.ValueKind != JsonValueKind.False)
             Console.WriteLine(painel.Dump().TrimEnd());
     }
+
+    static readonly JsonSerializerOptions Compacto = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     static Vector2 Ponto(JsonElement p) => new(p[0].GetSingle(), p[1].GetSingle());
 
