@@ -136,7 +136,7 @@ internal static class Pacote
 
         var pasta = Path.Combine(Plugin.Pasta, sub.Replace('/', Path.DirectorySeparatorChar));
         return Directory.Exists(pasta)
-            ? Directory.GetFiles(pasta, "*" + extensao).OrderBy(x => x).ToList()
+            ? Directory.GetFiles(pasta, "*" + extensao).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList()
             : new List<string>();
     }
 
