@@ -31,6 +31,9 @@ internal static class Hospedeiro
         { "Host.dll", "Host.deps.json", "Host.runtimeconfig.json", "Matchday.dll", "matchday.pak", "0Harmony.dll",
           "BepInEx.dll", "Game.dll", "UnityEngine.dll", "StbImageSharp.dll" };
 
+    /// <summary>O atualizador de cada rodada fala só com esta máquina (uma porta fechada), nunca com a base de produção.</summary>
+    public const string Atualizacao = "FMOBRETIXMATCHDAY_UPDATE_BASE", Local = "http://127.0.0.1:9/";
+
     public static string Repo
     {
         get
@@ -67,6 +70,7 @@ internal static class Hospedeiro
         }
         var pi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = pasta };
         foreach (var a in new[] { Path.Combine(pasta, "Host.dll"), arq, "--bepinex", Path.Combine(pasta, "BepInEx") }) pi.ArgumentList.Add(a);
+        pi.Environment[Atualizacao] = Local;
         foreach (var (k, v) in ambiente ?? new Dictionary<string, string>()) pi.Environment[k] = v;
         using var p = Process.Start(pi);
         var erro = p.StandardError.ReadToEndAsync();
@@ -94,6 +98,7 @@ internal static class Jogo
         Painel = ui.CreatePanel(1920, 1080);
         UnityEngine.InputSystem.Keyboard.current = new UnityEngine.InputSystem.Keyboard();
         Paths.SetRoot(Pasta);
+        Environment.SetEnvironmentVariable(Hospedeiro.Atualizacao, Hospedeiro.Local);
         Console.SetOut(TextWriter.Synchronized(Log));
         new Plugin().Load();
     }

@@ -266,10 +266,10 @@ public class RegrasMotor : IDisposable
             catch (HttpListenerException) { } // o servidor parou
             catch (ObjectDisposedException) { }
         });
-        const string Variavel = "FMOBRETIXMATCHDAY_UPDATE_BASE";
+        Jogo.Saida();
+        const string Variavel = Hospedeiro.Atualizacao;
         var antes = Environment.GetEnvironmentVariable(Variavel);
         Environment.SetEnvironmentVariable(Variavel, raiz + "base");
-        Jogo.Saida();
         try
         {
             var casos = new (string Versao, string Sha, string Url, long Tamanho, string Motivo)[]

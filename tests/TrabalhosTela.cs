@@ -88,7 +88,7 @@ public class TrabalhosTela
         var c = Hospedeiro.Exemplo();
         c["end"] = 65;
         Passos(c, p => p["at"].GetValue<double>() < 78 && p["wait"] == null, Hospedeiro.Passo(2, "wait", 21));
-        var corrida = Hospedeiro.Rodar(c, ambiente: new Dictionary<string, string> { ["FMOBRETIXMATCHDAY_UPDATE_BASE"] = @base });
+        var corrida = Hospedeiro.Rodar(c, ambiente: new Dictionary<string, string> { [Hospedeiro.Atualizacao] = @base });
         http.Stop();
         lock (pedidos) return (corrida, pedidos.ToList());
     });
