@@ -31,10 +31,10 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             if (_entries.TryGetValue((section, key), out var bound)) return (ConfigEntry<T>)bound;
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             if (_values.TryGetValue((section, key), out var text)) entry.SetSerializedValue(text);
             _entries[(section, key)] = entry;
             Changed(section, key, entry.GetSerializedValue());

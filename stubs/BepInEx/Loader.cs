@@ -12,14 +12,12 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
-        public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name, this.Version) = (GUID, Name, Version);
+        public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name) = (GUID, Name);
     }
 
     public static class Paths
     {
-        public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
         public static string PluginPath { get; private set; }
         public static string CachePath { get; private set; }
@@ -29,10 +27,10 @@ namespace BepInEx
         /// <summary>Host side: the loader's folder; config, plugins and cache sit inside it.</summary>
         public static void SetRoot(string dir)
         {
-            BepInExRootPath = Path.GetFullPath(dir);
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
-            CachePath = Path.Combine(BepInExRootPath, "cache");
+            dir = Path.GetFullPath(dir);
+            ConfigPath = Path.Combine(dir, "config");
+            PluginPath = Path.Combine(dir, "plugins");
+            CachePath = Path.Combine(dir, "cache");
         }
     }
 }

@@ -27,9 +27,9 @@ public unsafe class Bindings : Il2CppSystem.Object
         public void Invoke(Key key, TypedValue value) => _action(key, value);
     }
 
-    [Flags] public enum NodeFlags { None = 0 }
+    [Flags] public enum NodeFlags { }
 
-    [Flags] public enum SetFlags { None = 0 }
+    [Flags] public enum SetFlags { }
 
     private static readonly nint NativeMethodInfoPtr_Bind_Public_Key_byref_ReadOnlySpan_1_Char_Object_ValueChangedCallback_0
         = IL2CPP.RegisterMethod((obj, args) => ((Bindings)obj).Bind(Text(args[0]),

@@ -33,8 +33,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject != null;
+        public bool isActiveAndEnabled => gameObject != null;
     }
 
     public class MonoBehaviour : Behaviour
@@ -59,7 +58,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> All = new();
         internal readonly List<Component> Components = new();
 
-        public GameObject(string name = "GameObject") { this.name = name; All.Add(this); }
+        public GameObject(string name) { this.name = name; All.Add(this); }
 
         public T AddComponent<T>() where T : Component, new()
         {
@@ -67,8 +66,6 @@ namespace UnityEngine
             Components.Add(c);
             return c;
         }
-
-        public T GetComponent<T>() where T : Component => Components.OfType<T>().FirstOrDefault();
 
         internal void Remove(Component c) => Components.Remove(c);
 
@@ -91,17 +88,15 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
-        public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public override string ToString() => FormattableString.Invariant($"({x:0.##}, {y:0.##})");
     }
 
     public struct Vector3
     {
-        public float x, y, z;
-        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public float x, y;
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; }
     }
 
     public struct Color
@@ -146,5 +141,5 @@ namespace UnityEngine
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter, MiddleRight }
 }

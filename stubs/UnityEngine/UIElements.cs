@@ -22,7 +22,7 @@ namespace UnityEngine.UIElements
     public enum BackgroundPositionKeyword { Center, Bottom }
     public enum Repeat { NoRepeat }
 
-    public interface IStyleValue<T> { T value { get; set; } StyleKeyword keyword { get; set; } }
+    public interface IStyleValue<T> { T value { get; } StyleKeyword keyword { get; } }
 
     public struct Length
     {
@@ -35,7 +35,7 @@ namespace UnityEngine.UIElements
 
     public struct StyleLength : IStyleValue<Length>
     {
-        public Length value { get; set; } public StyleKeyword keyword { get; set; }
+        public Length value { get; } public StyleKeyword keyword { get; }
         public StyleLength(Length v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleLength(float v) : this(new Length(v)) { }
         public StyleLength(StyleKeyword k) { value = default; keyword = k; }
@@ -45,21 +45,21 @@ namespace UnityEngine.UIElements
 
     public struct StyleFloat : IStyleValue<float>
     {
-        public float value { get; set; } public StyleKeyword keyword { get; set; }
+        public float value { get; } public StyleKeyword keyword { get; }
         public StyleFloat(float v) { value = v; keyword = StyleKeyword.Undefined; }
         public static implicit operator StyleFloat(float v) => new(v);
     }
 
     public struct StyleColor : IStyleValue<Color>
     {
-        public Color value { get; set; } public StyleKeyword keyword { get; set; }
+        public Color value { get; } public StyleKeyword keyword { get; }
         public StyleColor(Color v) { value = v; keyword = StyleKeyword.Undefined; }
         public static implicit operator StyleColor(Color v) => new(v);
     }
 
     public struct StyleEnum<T> : IStyleValue<T> where T : struct
     {
-        public T value { get; set; } public StyleKeyword keyword { get; set; }
+        public T value { get; } public StyleKeyword keyword { get; }
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
         public static implicit operator StyleEnum<T>(T v) => new(v);
     }
@@ -72,7 +72,7 @@ namespace UnityEngine.UIElements
 
     public struct StyleTranslate : IStyleValue<Translate>
     {
-        public Translate value { get; set; } public StyleKeyword keyword { get; set; }
+        public Translate value { get; } public StyleKeyword keyword { get; }
         public StyleTranslate(Translate v) { value = v; keyword = StyleKeyword.Undefined; }
         public static implicit operator StyleTranslate(Translate v) => new(v);
     }
@@ -85,39 +85,30 @@ namespace UnityEngine.UIElements
 
     public struct StyleScale : IStyleValue<Scale>
     {
-        public Scale value { get; set; } public StyleKeyword keyword { get; set; }
+        public Scale value { get; } public StyleKeyword keyword { get; }
         public StyleScale(Scale v) { value = v; keyword = StyleKeyword.Undefined; }
         public static implicit operator StyleScale(Scale v) => new(v);
     }
 
-    public struct Angle
-    {
-        public float value; public AngleUnit unit;
-        public Angle(float value, AngleUnit unit) { this.value = value; this.unit = unit; }
-    }
+    public struct Angle { public Angle(float value, AngleUnit unit) { } }
 
-    public struct Rotate
-    {
-        public Angle angle;
-        public Rotate(Angle angle) => this.angle = angle;
-    }
+    public struct Rotate { public Rotate(Angle angle) { } }
 
     public struct StyleRotate
     {
-        public Rotate value; public StyleKeyword keyword;
-        public StyleRotate(Rotate v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleRotate(StyleKeyword k) { value = default; keyword = k; }
+        public StyleRotate(Rotate v) { }
+        public StyleRotate(StyleKeyword k) { }
     }
 
     public struct TransformOrigin
     {
-        public Length x, y; public float z;
-        public TransformOrigin(Length x, Length y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Length x, y;
+        public TransformOrigin(Length x, Length y, float z) { this.x = x; this.y = y; }
     }
 
     public struct StyleTransformOrigin : IStyleValue<TransformOrigin>
     {
-        public TransformOrigin value { get; set; } public StyleKeyword keyword { get; set; }
+        public TransformOrigin value { get; } public StyleKeyword keyword { get; }
         public StyleTransformOrigin(TransformOrigin v) { value = v; keyword = StyleKeyword.Undefined; }
         public static implicit operator StyleTransformOrigin(TransformOrigin v) => new(v);
     }
@@ -126,60 +117,34 @@ namespace UnityEngine.UIElements
 
     public struct StyleBackground : IStyleValue<Background>
     {
-        public Background value { get; set; } public StyleKeyword keyword { get; set; }
+        public Background value { get; } public StyleKeyword keyword { get; }
         public StyleBackground(Texture2D v) { value = new Background { texture = v }; keyword = StyleKeyword.Undefined; }
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
     }
 
     public struct BackgroundSize
     {
-        public BackgroundSizeType sizeType; public Length x, y;
-        public BackgroundSize(BackgroundSizeType type) { sizeType = type; x = y = default; }
-        public BackgroundSize(Length x, Length y) { sizeType = BackgroundSizeType.Length; this.x = x; this.y = y; }
+        public BackgroundSize(BackgroundSizeType type) { }
+        public BackgroundSize(Length x, Length y) { }
     }
 
-    public struct StyleBackgroundSize
-    {
-        public BackgroundSize value;
-        public StyleBackgroundSize(BackgroundSize v) => value = v;
-    }
+    public struct StyleBackgroundSize { public StyleBackgroundSize(BackgroundSize v) { } }
 
-    public struct BackgroundPosition
-    {
-        public BackgroundPositionKeyword keyword;
-        public BackgroundPosition(BackgroundPositionKeyword keyword) => this.keyword = keyword;
-    }
+    public struct BackgroundPosition { public BackgroundPosition(BackgroundPositionKeyword keyword) { } }
 
-    public struct StyleBackgroundPosition
-    {
-        public BackgroundPosition value;
-        public StyleBackgroundPosition(BackgroundPosition v) => value = v;
-    }
+    public struct StyleBackgroundPosition { public StyleBackgroundPosition(BackgroundPosition v) { } }
 
-    public struct BackgroundRepeat
-    {
-        public Repeat x, y;
-        public BackgroundRepeat(Repeat x, Repeat y) { this.x = x; this.y = y; }
-    }
+    public struct BackgroundRepeat { public BackgroundRepeat(Repeat x, Repeat y) { } }
 
-    public struct StyleBackgroundRepeat
-    {
-        public BackgroundRepeat value;
-        public StyleBackgroundRepeat(BackgroundRepeat v) => value = v;
-    }
+    public struct StyleBackgroundRepeat { public StyleBackgroundRepeat(BackgroundRepeat v) { } }
 
     // A struct in the engine; the plugin's IL2CPP view of it (non-blittable) is a class, and it compares it to null.
     public sealed class FontDefinition
     {
-        public FontAsset fontAsset { get; private set; }
-        public static FontDefinition FromSDFFont(FontAsset f) => new() { fontAsset = f };
+        public static FontDefinition FromSDFFont(FontAsset f) => new();
     }
 
-    public struct StyleFontDefinition
-    {
-        public FontDefinition value;
-        public StyleFontDefinition(FontDefinition v) => value = v;
-    }
+    public struct StyleFontDefinition { public StyleFontDefinition(FontDefinition v) { } }
 
     /// <summary>The inline style: an interface in the engine, here a class with the properties the plugin sets.</summary>
     public sealed class IStyle
