@@ -73,8 +73,9 @@ internal static class Animacao
             }
             catch (Exception ex)
             {
-                // A tween that throws is dropped without calling Fim.
-                Ativos.RemoveAt(i);
+                // A tween that throws is dropped without calling Fim. When Fim itself threw, the
+                // tween was already removed, and Remove leaves the others in place.
+                Ativos.Remove(t);
                 Plugin.Aviso($"animacao: {ex.Message}");
             }
         }

@@ -271,7 +271,8 @@ internal static class Atualizador
                 try
                 {
                     var velho = jaTroquei + ".old";
-                    if (!File.Exists(velho)) continue;
+                    // A file with no .old was not installed before, so it is removed.
+                    if (!File.Exists(velho)) { TentarApagar(jaTroquei); continue; }
                     // The partly installed file is moved aside to .new before the .old is
                     // restored. It is deleted with the other .new files below.
                     if (File.Exists(jaTroquei)) File.Move(jaTroquei, jaTroquei + ".new", overwrite: true);

@@ -196,7 +196,8 @@ namespace Matchday
                 var mg = Quatro(s.GetValueOrDefault("m")) ?? new float[4];
                 st.marginTop = mg[0]; st.marginRight = mg[1]; st.marginBottom = mg[2]; st.marginLeft = mg[3];
             }
-            if (hx("radius"))
+            // A plate or initials placeholder keeps the round corners set in Imagem.
+            if (hx("radius") && !e.Placa)
             {
                 var r4 = Quatro(s.GetValueOrDefault("radius")) ?? new float[4];
                 st.borderTopLeftRadius = r4[0]; st.borderTopRightRadius = r4[1]; st.borderBottomRightRadius = r4[2]; st.borderBottomLeftRadius = r4[3];
@@ -457,6 +458,7 @@ namespace Matchday
                     // The radius is half the width, so a square box becomes a circle.
                     st.borderTopLeftRadius = st.borderTopRightRadius = st.borderBottomLeftRadius = st.borderBottomRightRadius = raio;
                     e.El.Add(letra);
+                    e.Placa = true;
                 }
                 return;
             }

@@ -360,7 +360,7 @@ namespace Matchday
         }
 
         /// <summary>Poe <paramref name="el"/> numa ancora no palco, no canto e com a
-        /// margem e o tamanho da configuracao; a ancora comeca invisivel.</summary>
+        /// margem da skin ou da configuracao e o tamanho da configuracao; a ancora comeca invisivel.</summary>
         private static VisualElement Posicionar(VisualElement palco, VisualElement el,
             Dictionary<string, object> lugarSkin)
         {
@@ -369,6 +369,8 @@ namespace Matchday
                 ["x"] = (double)Plugin.CfgX.Value,
                 ["y"] = (double)Plugin.CfgY.Value
             };
+            // The skin's placement overrides the default corner and the configured margins.
+            if (lugarSkin != null) foreach (var kv in lugarSkin) defaults[kv.Key] = kv.Value;
             var ancora = new VisualElement { pickingMode = PickingMode.Ignore };
             ancora.style.position = Position.Absolute;
             var borda = Expr.Str(defaults.GetValueOrDefault("anchor"));

@@ -50,6 +50,7 @@ namespace Matchday
         {
             Lista.Clear();
             PorCodigo.Clear();
+            _generica = null;
             var todas = Pacote.Pastas("skins");
             if (todas.Count == 0) { Plugin.Aviso("nenhuma skin encontrada (matchday.pak ausente?)"); return; }
             foreach (var s in todas)

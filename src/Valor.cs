@@ -120,7 +120,9 @@ internal static class Valor
         var n = partes.Take(3).Select(x => double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : -1).ToArray();
         if (n.Any(x => x < 0)) return texto;
 
-        var flutuante = partes.Take(3).Any(x => x.Contains('.'));
+        // Whole numbers that are all 0 or 1, alpha included, are the 0–1 form, as in "RGBA(1, 0, 1, 1)".
+        var flutuante = partes.Take(3).Any(x => x.Contains('.'))
+            || partes.All(x => double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v <= 1);
         return "#" + string.Concat(n.Select(x => ((int)Math.Round(flutuante ? x * 255 : x)).ToString("X2")));
     }
 }

@@ -54,11 +54,14 @@ internal static class Hospedeiro
 
     public static JsonObject Passo(double em, string chave, JsonNode valor) => new() { ["at"] = em, [chave] = valor };
 
-    /// <summary>Roda o cenário; cfg são linhas "[Secao]"/"Chave = valor" gravadas antes de carregar.</summary>
-    public static Corrida Rodar(JsonObject cenario, string cfg = null, IDictionary<string, string> ambiente = null)
+    /// <summary>Roda o cenário; cfg são linhas "[Secao]"/"Chave = valor" gravadas antes de carregar;
+    /// preparar mexe na pasta do plugin antes da carga.</summary>
+    public static Corrida Rodar(JsonObject cenario, string cfg = null, IDictionary<string, string> ambiente = null,
+        Action<string> preparar = null)
     {
         var pasta = Directory.CreateTempSubdirectory("matchday-").FullName;
         foreach (var a in Arquivos) File.Copy(Path.Combine(AppContext.BaseDirectory, a), Path.Combine(pasta, a));
+        preparar?.Invoke(pasta);
         if (cenario["graphics"] is JsonValue g)
             cenario["graphics"] = Path.Combine(Repo, "stubs", "Host", "example", g.GetValue<string>());
         var arq = Path.Combine(pasta, "cenario.json");

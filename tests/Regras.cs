@@ -88,6 +88,8 @@ public class Regras
 
         Assert.Equal("#FF69FF", Valor.Cor("RGBA(1.000, 0.410, 1.000, 1.000)"));
         Assert.Equal("#FF0080", Valor.Cor("RGBA(255, 0, 128, 255)"));
+        // com alfa 255 é a forma 0–255, mesmo com os canais em 0 e 1
+        Assert.Equal("#010101", Valor.Cor("RGBA(1, 1, 1, 255)"));
         Assert.Equal("verde", Valor.Cor("verde"));
     }
 
@@ -316,7 +318,7 @@ public class Regras
     }
 
     [Fact]
-    public void AnimacaoCurvasVaoDeZeroAUm()
+    public void AnimacaoCurvasVaoDeZeroAUmEFimQueFalhaNaoLevaOutro()
     {
         foreach (var f in new Func<float, float>[] { Animacao.EaseIn, Animacao.EaseOut, Animacao.EaseLinha })
         {
@@ -324,6 +326,19 @@ public class Regras
             Assert.Equal(1f, f(1f), 3);
         }
         Assert.True(Animacao.EaseIn(0.5f) > 0.5f && Animacao.EaseOut(0.5f) < 0.5f);
+
+        // o fim que falha já saiu da lista: o tween mais longo, depois dele, segue
+        Jogo.Quadros(1);
+        Animacao.Limpar();
+        try
+        {
+            Animacao.Valor(0f, 0f, _ => { }, () => throw new InvalidOperationException("fim"));
+            Animacao.Valor(0f, 10f, _ => { });
+            Time.unscaledTime += 0.1f;
+            Animacao.Atualizar();
+            Assert.True(Animacao.Ocupado);
+        }
+        finally { Animacao.Limpar(); }
     }
 
     [Fact]
@@ -347,6 +362,22 @@ public class Regras
         // sem "as", o item se chama item
         Assert.Equal("x y z", string.Join(" ", Desenho.Desenhar(J("""{"type":"repeat","each":"rows","node":{"type":"text","text":"{item.n}"}}"""), escopo, pele)
             .Select(e => e.Texto.text)));
+    }
+
+    [Fact]
+    public void DesenhoPiscarMantemOEscudoSemArteRedondo()
+    {
+        var e = Desenho.Desenhar(J("""
+            {"type":"image","src":"badge:987654","fallback":"XYZW","style":{"w":40,"h":40,"radius":0},
+             "flash":{"style":{"opacity":0.5}}}
+            """), new(), Pele("{}"))[0];
+        foreach (var ligado in new[] { true, false })
+        {
+            Desenho.Piscar(e, ligado);
+            var st = e.El.style;
+            Assert.Equal("20 20 20 20", string.Join(" ", new[] { st.borderTopLeftRadius, st.borderTopRightRadius,
+                st.borderBottomRightRadius, st.borderBottomLeftRadius }.Select(v => v.value.value)));
+        }
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -87,6 +88,8 @@ public class TrabalhosCartoes
     {
         var cenario = Hospedeiro.Exemplo();
         cenario["steps"].AsArray().Add(Despejo(61));   // o cartão do gol contra na tela
+        // cor do clube em inteiros 0–1: o placar que pisca fica vermelho
+        cenario["data"]["Match"]["MatchLatestScores"][2]["AwayTeam"]["Club"]["PrimaryColor"] = "RGBA(1, 0, 0, 1)";
         var c = Hospedeiro.Rodar(cenario);
 
         // pênalti e gol contra dos outros jogos; o gol do jogador (Tiago Serra) não; o F8 do fim
@@ -100,6 +103,7 @@ public class TrabalhosCartoes
             Rotulos(telas[0]));
         Assert.Equal(new[] { "ROUND 12", "Liga Exemplo", "ATC", "ATC", "0", "-", "1", "0", "UNI", "Diogo Lopes", "OG", "58'", "GOAL" },
             Rotulos(telas[1]));
+        Assert.Contains(telas[1], l => l.Contains("Label#matchday-text \"1\"") && l.Contains(" bg #FF0000FF "));
     }
 
     // ---------------- 3. tabela ao vivo ----------------
@@ -122,6 +126,22 @@ public class TrabalhosCartoes
         var sem = Hospedeiro.Rodar(Hospedeiro.Vazio(14, Passos()), "[General]\nShowLiveTable = false\n");
         Assert.Single(Cartoes(sem));
         Assert.All(Telas(sem), t => Assert.Empty(Tabela(t)));
+
+        // a skin com lugar próprio: o cartão no canto de cima à direita, a tabela no de cima à esquerda
+        // (sem "x", a margem da configuração)
+        var lugar = Hospedeiro.Rodar(Hospedeiro.Vazio(14, Teclas(1, "f8"), Despejo(3), Despejo(11)), preparar: pasta =>
+        {
+            using var pak = ZipFile.Open(Path.Combine(pasta, "matchday.pak"), ZipArchiveMode.Update);
+            var entrada = pak.GetEntry("skins/_generic/skin.json");
+            JsonObject skin;
+            using (var r = new StreamReader(entrada.Open())) skin = JsonNode.Parse(r.ReadToEnd()).AsObject();
+            entrada.Delete();
+            skin["place"] = JsonNode.Parse("""{"card":{"anchor":"tr","x":30,"y":50},"table":{"anchor":"tl","y":40}}""");
+            using var w = new StreamWriter(pak.CreateEntry("skins/_generic/skin.json").Open());
+            w.Write(skin.ToJsonString());
+        });
+        Assert.Equal(new[] { "[1487,50 403x109]", "[40,40 317x206]" },
+            Telas(lugar).Select(t => Regex.Match(t[4], @"^ {6}VisualElement (\[[^\]]*\])").Groups[1].Value));
     }
 
     // ---------------- 4. mata-mata ----------------
