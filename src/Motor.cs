@@ -120,8 +120,8 @@ sealed class Motor
     /// <summary>partidas que chegaram</summary>
     public int Partidas => _partidas.Count;
 
-    /// <summary>liga, competição e times da rodada em cache</summary>
-    public (string Liga, string Competicao, List<string> Times) Rodada()
+    /// <summary>código e nome da competição e times da rodada em cache</summary>
+    public (string Codigo, string Competicao, List<string> Times) Rodada()
     {
         string comp = _partidas.Select(p => p.V.GetValueOrDefault("comp.name")).FirstOrDefault(c => !string.IsNullOrEmpty(c));
         string id = _partidas.Select(p => p.V.GetValueOrDefault("comp.id")).FirstOrDefault(c => !string.IsNullOrEmpty(c));
@@ -165,9 +165,8 @@ sealed class Motor
 
     void Pedir()
     {
-        foreach (var (k, c) in CamposUsuario)
+        foreach (var (chave, c) in CamposUsuario)
         {
-            var chave = k; // a lambda guarda a referência, não o valor
             _raiz.Pedir(c, v => Guardar(_usuario, chave, v));
         }
         _raiz.Pedir("Match.MatchLatestScores", ReceberPartidas);
@@ -240,11 +239,11 @@ sealed class Motor
     void ReceberPartidas(TypedValue valor)
     {
         long t = Medidor.Agora();
-        try { ReceberPartidas2(valor); }
+        try { ProcessarPartidas(valor); }
         finally { Medidor.Fim("rodada do jogo", t); }
     }
 
-    void ReceberPartidas2(TypedValue valor)
+    void ProcessarPartidas(TypedValue valor)
     {
         var lista = Valor.Lista(valor);
         // Vazio depois de ter tido partida: recomeço de temporada ou fim da rodada. Solto tudo.
@@ -273,9 +272,8 @@ sealed class Motor
             var p = new Partida { Valor = item };
             _partidas.Add(p);
             string no = p.Grupo.No(item);
-            foreach (var (k, c) in CamposPartida)
+            foreach (var (chave, c) in CamposPartida)
             {
-                var chave = k; // a lambda guarda a referência, não o valor
                 // Every field update re-checks the score, so a goal is detected whichever of "hs"
                 // or "as" arrives last.
                 p.Grupo.Pedir($"{no}.{c}", v => { Guardar(p.V, chave, v); Verificar(p); });
@@ -438,9 +436,8 @@ sealed class Motor
             var d = new Dictionary<string, string>();
             feitos.Add(d);
             string no = g.Grupo.No(item);
-            foreach (var (k, c) in CamposGol)
+            foreach (var (chave, c) in CamposGol)
             {
-                var chave = k; // a lambda guarda a referência, não o valor
                 g.Grupo.Pedir($"{no}.{c}", v => Guardar(d, chave, v));
             }
         }
@@ -652,9 +649,8 @@ sealed class Motor
             var linha = new Linha { Valor = lista[i] };
             _linhas.Add(linha);
             linha.No = _grupoTabela.No(lista[i]);
-            foreach (var (k, c) in CamposLinha)
+            foreach (var (chave, c) in CamposLinha)
             {
-                var chave = k; // a lambda guarda a referência, não o valor
                 _grupoTabela.Pedir($"{linha.No}.{c}", v => Guardar(linha.V, chave, v));
             }
         }

@@ -406,26 +406,26 @@ namespace Matchday
             if (motor == null || Time.unscaledTime < _proxima) return;
             _proxima = Time.unscaledTime + 5f;
             if (!Recursos.Indexado) return;
-            var (competicao, id, ids) = motor.Rodada();
-            if (string.IsNullOrEmpty(id) || ids.Count == 0) return;
-            // The key joins the round id with every crest id, so the same round is queued only
-            // once, and a change in either queues it again.
-            string chave = id + "|" + string.Join(",", ids);
+            var (codigo, competicao, ids) = motor.Rodada();
+            if (string.IsNullOrEmpty(competicao) || ids.Count == 0) return;
+            // The key joins the competition name with every crest id, so the same round is queued
+            // only once, and a change in either queues it again.
+            string chave = competicao + "|" + string.Join(",", ids);
             if (chave == _feito) return;
             // The key is stored before the skin lookup, so a round with no skin is not looked up
             // again every 5 s. Items still queued from an earlier round are kept.
             _feito = chave;
-            var skin = Skins.Para(competicao, id);
+            var skin = Skins.Para(codigo, competicao);
             if (skin == null) return;
             // fontes da seção fontsSkin
-            foreach (string f in skin.FontesSkin.Values.Distinct()) { var ff = f; Fila.Enqueue(("fonte " + ff, () => Recursos.Fonte(ff))); }
+            foreach (string f in skin.FontesSkin.Values.Distinct()) Fila.Enqueue(("fonte " + f, () => Recursos.Fonte(f)));
             // imagens referenciadas em src e fallbackSrc
             foreach (var img in Imagens(skin.Dados).Distinct())
             {
                 string arq = Pacote.Juntar(skin.Pasta, img);
                 Fila.Enqueue(("imagem " + img, () => Recursos.Carregar(arq)));
             }
-            foreach (var escudoId in ids) { var e = escudoId; Fila.Enqueue(("escudo " + e, () => Recursos.Carregar(Recursos.ArquivoEscudo(e)))); }
+            foreach (var escudoId in ids) Fila.Enqueue(("escudo " + escudoId, () => Recursos.Carregar(Recursos.ArquivoEscudo(escudoId))));
             Plugin.Info($"pre-carga: skin {skin.Id}, {Fila.Count} itens ({ids.Count} escudos)");
         }
 
