@@ -177,7 +177,7 @@ internal static class Animacao
         }
         // An exit plays the entrance backwards from the end state, so it moves toward dir and
         // fades out.
-        var t = new Tween { E = e, Inicio = Agora + atraso, Dur = dur, Saida = inverso, Fim = fim, Aplicar = inverso ? (Action<float>)(x => dentro(1f - EaseOut(x))) : x => dentro(EaseIn(x)) };
+        var t = new Tween { E = e, Inicio = Agora + atraso, Dur = dur, Saida = inverso, Fim = fim, Aplicar = inverso ? x => dentro(1f - EaseOut(x)) : x => dentro(EaseIn(x)) };
         // An entrance takes its start pose now, before its delay runs.
         if (!inverso) dentro(0f);
         Ativos.Add(t);
@@ -249,10 +249,9 @@ internal static class Animacao
             if (e.Anim == null || DentroDeFaixa(e)) continue;
             if (Expr.Dic(e.Anim.GetValueOrDefault("in")) is { } a)
             {
-                var ee = e;
                 // async=true: ao fim da entrada o elemento volta oculto.
                 var dur = Expr.Verdade(a.GetValueOrDefault("async"))
-                    ? Tocar(e, a, 0, false, () => { ee.Op = 0f; Refletir(ee); })
+                    ? Tocar(e, a, 0, false, () => { e.Op = 0f; Refletir(e); })
                     : Tocar(e, a);
                 // async nao entra no len do passo.
                 if (!Expr.Verdade(a.GetValueOrDefault("async"))) len = Math.Max(len, dur);
@@ -266,8 +265,7 @@ internal static class Animacao
         // The goal.hide elements fade out only when at least one banner exists.
         foreach (var e in banners.Count > 0 ? raiz.Todos().Where(e => Expr.Verdade(Expr.Valor(e.Anim, "goal.hide"))).ToList() : new List<Elem>())
         {
-            var ee = e;
-            Valor(0, 0.12f, k => { ee.Op = 1f - k; Refletir(ee); });
+            Valor(0, 0.12f, k => { e.Op = 1f - k; Refletir(e); });
         }
         var len = 0f;
         foreach (var a in banners)
@@ -292,17 +290,15 @@ internal static class Animacao
             // Saida da faixa: goal.out, ou por padrao 0.3s para a direita sem deslocamento.
             var e = Expr.Dic(Expr.Valor(a.Anim, "goal.out")) ?? new Dictionary<string, object?>
             { ["to"] = "right", ["dist"] = 0.0, ["dur"] = 0.3 };
-            var ff = a;
             // The banner stays hidden after its exit.
-            len = Math.Max(len, Tocar(a, e, 0, true, () => { ff.El.style.visibility = Visibility.Hidden; }));
+            len = Math.Max(len, Tocar(a, e, 0, true, () => { a.El.style.visibility = Visibility.Hidden; }));
         }
         // Os elementos escondidos no gol voltam crescendo com um leve overshoot.
         foreach (var e in raiz.Todos().Where(e => Expr.Verdade(Expr.Valor(e.Anim, "goal.hide"))).ToList())
         {
-            var ee = e;
             // This starts after the 0.12 s fade-out. The scale goes 0.4 -> 1.12 -> 1, and opacity
             // is full at v 0.7.
-            Valor(0.12f, 0.38f, k => { var v = EaseIn(k); var s = v < 0.7f ? Mathf.Lerp(0.4f, 1.12f, v / 0.7f) : Mathf.Lerp(1.12f, 1f, (v - 0.7f) / 0.3f); ee.Sx = s; ee.Sy = s; ee.Op = Mathf.Clamp01(v / 0.7f); Refletir(ee); });
+            Valor(0.12f, 0.38f, k => { var v = EaseIn(k); var s = v < 0.7f ? Mathf.Lerp(0.4f, 1.12f, v / 0.7f) : Mathf.Lerp(1.12f, 1f, (v - 0.7f) / 0.3f); e.Sx = s; e.Sy = s; e.Op = Mathf.Clamp01(v / 0.7f); Refletir(e); });
         }
         // The score roll starts together with the banner exit.
         return Math.Max(len, RolarPlacar(raiz));
@@ -337,13 +333,12 @@ internal static class Animacao
                 e.El.parent.Add(velho);
                 e.Texto.text = e.Depois;
                 var h = f.height;
-                var ee = e;
                 Valor(0, dur, k =>
                 {
                     var v = EaseIn(k);
                     velho.style.translate = new Translate(0, -sobe * h * v);
-                    ee.Ty = sobe * h * (1f - v);
-                    Refletir(ee);
+                    e.Ty = sobe * h * (1f - v);
+                    Refletir(e);
                 }, () => velho.RemoveFromHierarchy());
                 len = Math.Max(len, dur);
             }
@@ -377,10 +372,9 @@ internal static class Animacao
             var r = Expr.Dic(e.Anim?.GetValueOrDefault("reorder"));
             var dur = (float)Expr.Num(r?.GetValueOrDefault("dur"), 0.6);
             var del = (float)Expr.Num(r?.GetValueOrDefault("delay"), 0);
-            var ee = e;
             var de = e.Reordenar;
             // The top ends at exactly 0 so no rounding remains.
-            Valor(del, dur, k => ee.El.style.top = de * (1f - EaseLinha(k)), () => ee.El.style.top = 0);
+            Valor(del, dur, k => e.El.style.top = de * (1f - EaseLinha(k)), () => e.El.style.top = 0);
             len = Math.Max(len, dur + del);
         }
         return len;
