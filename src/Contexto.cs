@@ -6,7 +6,7 @@ namespace Matchday
 {
     internal static class Contexto
     {
-        // Traduz o sinal de gol no escopo das sensações. Os times e o jogador são
+        // Traduz o sinal de gol no escopo das skins. Os times e o jogador são
         // pré-achatados com aliases, e um valor que voltou nulo vira "", nunca um nulo.
         public static Dictionary<string, object?> Montar(Dictionary<string, object?> gol, Skin skin, Dictionary<string, string> textos)
         {
@@ -18,24 +18,24 @@ namespace Matchday
             var quem = Expr.Dic(fato.GetValueOrDefault("scorer")) ?? [];
             var lado = Expr.Str(fato.GetValueOrDefault("side"));
 
-            Dictionary<string, object?> Lado(Dictionary<string, object?> by, int placar, string qual)
+            Dictionary<string, object?> Lado(Dictionary<string, object?> time, int placar, string qual)
             {
                 // Sem a primeira cor, cinza; sem a segunda, o contraste da primeira.
-                var de = Expr.Str(by.GetValueOrDefault("c1"));
-                if (de.Length == 0) de = "#808080";
-                var @do = Expr.Str(by.GetValueOrDefault("c2"));
-                if (@do.Length == 0) @do = Cores.Contraste(de);
-                var nome = Expr.Str(by.GetValueOrDefault("name"));
+                var cor1 = Expr.Str(time.GetValueOrDefault("c1"));
+                if (cor1.Length == 0) cor1 = "#808080";
+                var cor2 = Expr.Str(time.GetValueOrDefault("c2"));
+                if (cor2.Length == 0) cor2 = Cores.Contraste(cor1);
+                var nome = Expr.Str(time.GetValueOrDefault("name"));
                 return new()
                 {
-                    ["id"] = Id(by, "club", "id"),
-                    ["teamId"] = Expr.Str(by.GetValueOrDefault("id")),
+                    ["id"] = Id(time, "club", "id"),
+                    ["teamId"] = Expr.Str(time.GetValueOrDefault("id")),
                     ["name"] = nome,
                     ["mid"] = nome,
-                    ["short"] = Curto(Expr.Str(by.GetValueOrDefault("short")), nome),
-                    ["c1"] = de,
-                    ["c2"] = @do,
-                    ["fg"] = Cores.Contraste(de),
+                    ["short"] = Curto(Expr.Str(time.GetValueOrDefault("short")), nome),
+                    ["c1"] = cor1,
+                    ["c2"] = cor2,
+                    ["fg"] = Cores.Contraste(cor1),
                     ["score"] = (double)placar,
                     ["side"] = qual,
                     ["scored"] = lado == qual,
@@ -47,7 +47,7 @@ namespace Matchday
             var home = Lado(Expr.Dic(jogo.GetValueOrDefault("home")) ?? [], hs, "home");
             var away = Lado(Expr.Dic(jogo.GetValueOrDefault("away")) ?? [], ax, "away");
 
-            // Quem marcou, entregue achatado para as sensações. O sobrenome sai de
+            // Quem marcou, entregue achatado para as skins. O sobrenome sai de
             // `surname` ou, sem ele, do nome; o primeiro nome é o que sobra antes dele.
             var tipo = Expr.Str(quem.GetValueOrDefault("kind"));
             var nome = Expr.Str(quem.GetValueOrDefault("name"));
@@ -90,7 +90,7 @@ namespace Matchday
                 ["kind"] = tipo,
                 ["id"] = Expr.Str(quem.GetValueOrDefault("id")),
                 ["number"] = Expr.Str(quem.GetValueOrDefault("number")),
-                // Contra o adversário o autor joga com a outra camisa — a sensação usa isto.
+                // Contra o adversário o autor joga com a outra camisa — a skin usa isto.
                 ["team"] = tipo == "og" ? (lado == "home" ? away : home) : (lado == "home" ? home : away),
                 ["isPen"] = tipo == "pen", ["isOg"] = tipo == "og",
             };
@@ -107,10 +107,10 @@ namespace Matchday
         {
             // This returns the home or away dictionary itself, so homeAhead and awayAhead can test
             // by reference. It returns null when the aggregate is level.
-            object? Lider(int p, int q) => p > q ? (object)home : q > p ? away : null;
+            object? Lider(int p, int q) => p > q ? home : q > p ? away : null;
             string Status(object? n)
             {
-                if (n is Dictionary<string, object?> nome) return Expr.Str(nome["mid"]).ToUpperInvariant()
+                if (n is Dictionary<string, object?> time) return Expr.Str(time["mid"]).ToUpperInvariant()
                                                                  + " " + (textos.GetValueOrDefault("through") ?? "THROUGH");
                 return textos.GetValueOrDefault("levelAgg") ?? "LEVEL ON AGGREGATE";
             }
@@ -123,8 +123,8 @@ namespace Matchday
             if (Expr.Valor(skin.Dados, "knockout.tie.node") == null) return; // sem a chave, nada a desenhar
             int hs = (int)Expr.Num(home["score"], 0), ax = (int)Expr.Num(away["score"], 0);
             // Se o agregado ainda não inclui o placar deste jogo, ele é somado.
-            if ((!int.TryParse(Expr.Str(comp.GetValueOrDefault("aggHome")).Trim(), out int ah)
-                 || !int.TryParse(Expr.Str(comp.GetValueOrDefault("aggAway")).Trim(), out int aa)))
+            if (!int.TryParse(Expr.Str(comp.GetValueOrDefault("aggHome")).Trim(), out int ah)
+                || !int.TryParse(Expr.Str(comp.GetValueOrDefault("aggAway")).Trim(), out int aa))
             { Plugin.Info($"mata-mata sem agregado: '{Expr.Str(comp.GetValueOrDefault("aggHome"))}'-'{Expr.Str(comp.GetValueOrDefault("aggAway"))}'"); return; }
             // If the aggregate is smaller than this match's score on either side, it does not yet
             // include this match, so both of this match's scores are added. Example: match 2-1
@@ -133,7 +133,7 @@ namespace Matchday
             Plugin.Info($"mata-mata: jogo {hs}-{ax}, agregado {ah}-{aa} (do jogo: {Expr.Str(comp.GetValueOrDefault("aggHome"))}-{Expr.Str(comp.GetValueOrDefault("aggAway"))})");
             // The first-leg goals are the aggregate minus this match. With aggregate 3-4 and match
             // 2-1, this home team had 1 and this away team had 3, and leg1 swaps the venues.
-            int hasA = ah - hs, ayA = aa - ax;                 // da ida, na ordem deste jogo
+            int idaCasa = ah - hs, idaFora = aa - ax;          // da ida, na ordem deste jogo
             // One goal comes off the scoring side to give the aggregate before this goal. This is
             // what lets statusBefore differ from status when the goal changes who leads.
             int aggHB = lado == "home" ? ah - 1 : ah;          // o agregado sem este gol
@@ -150,7 +150,7 @@ namespace Matchday
                 ["home"] = home, ["away"] = away,
                 ["hs"] = (double)hs, ["as"] = (double)ax,
                 ["twoLegs"] = true,
-                ["leg1"] = new Dictionary<string, object?> { ["home"] = away, ["away"] = home, ["hs"] = (double)ayA, ["as"] = (double)hasA },
+                ["leg1"] = new Dictionary<string, object?> { ["home"] = away, ["away"] = home, ["hs"] = (double)idaFora, ["as"] = (double)idaCasa },
                 ["aggHome"] = (double)ah, ["aggAway"] = (double)aa,
                 ["aggHomeBefore"] = (double)aggHB, ["aggAwayBefore"] = (double)aggAB,
                 ["leader"] = leader ?? "",
@@ -207,11 +207,11 @@ namespace Matchday
             // id, may appear only once in these tables.
             var antes = Linhas(gol.GetValueOrDefault("tableBefore")).ToDictionary(r => Valor.Id(Expr.Str(r.GetValueOrDefault("team.id"))) ?? "", r => r);
             var inicio = Linhas(gol.GetValueOrDefault("tableStart")).ToDictionary(r => Valor.Id(Expr.Str(r.GetValueOrDefault("team.id"))) ?? "", r => r);
-            var eles = Expr.Str(home["teamId"]); var elas = Expr.Str(away["teamId"]);
-            var quem = lado == "home" ? eles : elas;
+            var idCasa = Expr.Str(home["teamId"]); var idFora = Expr.Str(away["teamId"]);
+            var quem = lado == "home" ? idCasa : idFora;
 
             // Os outros jogos em andamento: o placar de cada um, para os dois times.
-            var ao = new Dictionary<string, (string? live, string? liveBefore)>();
+            var aoVivo = new Dictionary<string, (string? live, string? liveBefore)>();
             foreach (var m in (Expr.Lista(gol.GetValueOrDefault("matches")) ?? []).Select(Expr.Dic).Where(d => d != null))
             {
                 // Matches with no time, or with live "False", are not drawn as in progress.
@@ -220,7 +220,7 @@ namespace Matchday
                 var ph = Expr.Str(m.GetValueOrDefault("hs")) + "-" + Expr.Str(m.GetValueOrDefault("as"));
                 // This goal did not change other matches, so their score before and after is the
                 // same.
-                ao[mh] = (ph, ph); ao[ma] = (ph, ph);
+                aoVivo[mh] = (ph, ph); aoVivo[ma] = (ph, ph);
             }
             int hs = (int)Expr.Num(home["score"], 0), ax = (int)Expr.Num(away["score"], 0);
             var live = $"{hs}-{ax}";
@@ -228,7 +228,7 @@ namespace Matchday
             var liveBefore = lado == "home" ? $"{hs - 1}-{ax}" : $"{hs}-{ax - 1}";
             // This runs after the loop so the goal match overrides any entry from "matches" and
             // carries the score from before the goal.
-            ao[eles] = (live, liveBefore); ao[elas] = (live, liveBefore);
+            aoVivo[idCasa] = (live, liveBefore); aoVivo[idFora] = (live, liveBefore);
             var zonas = Zonas(depois);
 
             var linhas = new List<Dictionary<string, object?>>();
@@ -242,12 +242,12 @@ namespace Matchday
                 int pos = (int)Expr.Num(r.GetValueOrDefault("pos"), 0);
                 int anterior = (int)Expr.Num(antes0.GetValueOrDefault("pos"), pos);
                 int primeira = (int)Expr.Num(inicio0.GetValueOrDefault("pos"), anterior);
-                var vez = id == eles || id == elas;
+                var noJogo = id == idCasa || id == idFora;
                 var nomeLinha = Expr.Str(r.GetValueOrDefault("team.name"));
                 // Only the two teams in this match carry their own colours. Every other row gets
                 // grey with white.
-                var time = id == eles ? home : id == elas ? away : null;
-                if (!ao.TryGetValue(id, out var v)) v = (null, null);
+                var time = id == idCasa ? home : id == idFora ? away : null;
+                if (!aoVivo.TryGetValue(id, out var v)) v = (null, null);
                 linhas.Add(new Dictionary<string, object?>
                 {
                     // o clube quando vier; se não, o próprio time
@@ -268,7 +268,7 @@ namespace Matchday
                     ["move"] = pos < primeira ? "up" : pos > primeira ? "down" : "same",
                     ["playing"] = v.live != null, ["live"] = v.live ?? "", ["liveBefore"] = v.liveBefore ?? "",
                     ["zone"] = zonas.GetValueOrDefault(id) ?? "",
-                    ["inGoalMatch"] = vez, ["scoringTeam"] = id == quem,
+                    ["inGoalMatch"] = noJogo, ["scoringTeam"] = id == quem,
                     ["climbed"] = anterior > pos, ["dropped"] = anterior < pos,
                 });
             }
@@ -289,7 +289,7 @@ namespace Matchday
                                             chave: Expr.Str(l.GetValueOrDefault("zone")),
                                              pos: (int)Expr.Num(l.GetValueOrDefault("pos"), 0),
                                             fate: Expr.Str(l.GetValueOrDefault("fate")))).ToList();
-            var dedu = times
+            var blocos = times
                 .Where(x => x.chave != "" && x.chave != "0")
                 .GroupBy(x => x.chave)
                 .Select(g => (g.Key, Min: g.Min(x => x.pos), Max: g.Max(x => x.pos)))
@@ -301,7 +301,7 @@ namespace Matchday
             // Blocks are visited top-down. One reaching place n is "rel" unless it starts at 1.
             // One starting below n/2 is "po". The rest take cl, el, ecl, then po for any further
             // block. Example with 20 teams: blocks 1-4, 5, 6 and 18-20 become cl, el, ecl and rel.
-            foreach (var (chave, min, max) in dedu)
+            foreach (var (chave, min, max) in blocos)
                 if (max == n && min > 1) nomes[chave] = "rel";
                 else if (min > n / 2) nomes[chave] = "po";        // blocos na zona baixa: não é acesso
                 else nomes[chave] = ranking[Math.Min(i++, ranking.Length - 1)];

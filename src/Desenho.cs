@@ -107,13 +107,13 @@ namespace Matchday
         static StyleLength Tam(object v)
         {
             if (v == null) return new StyleLength(StyleKeyword.Null);
-            if (v is string time)
+            if (v is string texto)
             {
-                time = time.Trim();
-                if (time == "auto") return new StyleLength(StyleKeyword.Auto);
+                texto = texto.Trim();
+                if (texto == "auto") return new StyleLength(StyleKeyword.Auto);
                 // Percentages are parsed with the invariant culture, so "50.5%" reads the same
                 // under any locale. Other strings fall through to F.
-                if (time.EndsWith("%") && float.TryParse(time[..^1],
+                if (texto.EndsWith("%") && float.TryParse(texto[..^1],
                             System.Globalization.NumberStyles.Float,
                             System.Globalization.CultureInfo.InvariantCulture, out float porcento))
                     return new StyleLength(Length.Percent(porcento));
@@ -287,12 +287,12 @@ namespace Matchday
             float largura = e.El.layout.width;
             // Layout width is NaN before the first layout pass, so nothing is measured then.
             if (e.Fit <= 0 || float.IsNaN(largura) || largura <= e.Fit + 0.5f) return;
-            float basePad = F(e.Base.GetValueOrDefault("size"), 14f);
-            float tamAtual = e.TamAjustado > 0 ? e.TamAjustado : basePad;
+            float tamBase = F(e.Base.GetValueOrDefault("size"), 14f);
+            float tamAtual = e.TamAjustado > 0 ? e.TamAjustado : tamBase;
             // The font shrinks in proportion to the overflow but never below half the style size.
             // Example: fit 100, width 150, size 18 gives 18 * 100 / 150 = 12. A width of 300 would
             // give 6, which is clamped to 9.
-            float novo = Math.Max(basePad * 0.5f, tamAtual * e.Fit / largura);
+            float novo = Math.Max(tamBase * 0.5f, tamAtual * e.Fit / largura);
             if (Math.Abs(novo - tamAtual) < 0.1f) return;
             e.TamAjustado = novo;
             e.El.style.fontSize = novo;
@@ -306,14 +306,14 @@ namespace Matchday
             // request a repaint, which reads the current Forma fields.
             if (e.FormaLigada) { e.El.MarkDirtyRepaint(); return; }
             e.FormaLigada = true;
-            System.Action<MeshGenerationContext> sutia = ctx =>
+            System.Action<MeshGenerationContext> pintar = ctx =>
             {
                 // An exception in a shape is reported and swallowed, so it does not escape the
                 // repaint callback.
                 try { DesenharForma(e, ctx); }
                 catch (Exception ex) { Plugin.Aviso("forma: " + ex.Message); }
             };
-            e.El.generateVisualContent = sutia;
+            e.El.generateVisualContent = pintar;
             e.El.MarkDirtyRepaint();
         }
 
@@ -402,19 +402,19 @@ namespace Matchday
             var st = e.El.style;
             string src = Expr.Texto(Expr.Str(no.GetValueOrDefault("src")), escopo, 0);
             string arquivo = null;
-            bool rosto = false, comp = false;
-            // comp is set only for badge: sources. It controls both the initials placeholder and
+            bool rosto = false, escudo = false;
+            // escudo is set only for badge: sources. It controls both the initials placeholder and
             // the plate below.
-            if (src.StartsWith("badge:")) { comp = true; arquivo = Recursos.ArquivoEscudo(src.Substring(6)); }
+            if (src.StartsWith("badge:")) { escudo = true; arquivo = Recursos.ArquivoEscudo(src.Substring(6)); }
             else if (src.StartsWith("comp:")) { arquivo = Recursos.ArquivoCompeticao(src.Substring(5)); }
             else if (src.StartsWith("face:")) { rosto = true; arquivo = Recursos.ArquivoRosto(src.Substring(5)); }
             else if (src.Length > 0) { arquivo = Pacote.Juntar(e.Skin.Pasta, src); }
             e.Img = Recursos.Carregar(arquivo);
             Color? cor = e.Skin.Cor(e.Base.GetValueOrDefault("tint"));    // competição com arte própria dispensa o tint
-            bool escudoFallback = false;
+            bool silhueta = false;
             // A loaded comp: image drops the tint. The tint is kept only when it falls back to the
             // pack's art.
-            if (e.Img != null && (src.StartsWith("comp:"))) cor = null;
+            if (e.Img != null && src.StartsWith("comp:")) cor = null;
             if (e.Img == null && src.StartsWith("comp:") && no.ContainsKey("fallbackSrc"))
             {
                 // Competição fora do catálogo usa a arte genérica do pacote.
@@ -429,14 +429,14 @@ namespace Matchday
                 // The face fallback uses fallbackTint. If that is absent, cor is null and the
                 // image is drawn in white below.
                 cor = e.Skin.Cor(e.Base.GetValueOrDefault("fallbackTint"));
-                escudoFallback = true;
+                silhueta = true;
             }
 
             if (e.Img == null)
             {
                 // Sem arte e sem fallback: escudo recebe as iniciais do time; as outras imagens ficam vazias.
                 st.backgroundImage = new StyleBackground(StyleKeyword.Null);
-                if (comp)
+                if (escudo)
                 {
                     string iniciais = Expr.Texto(Expr.Str(no.GetValueOrDefault("fallback")), escopo, 0);
                     // Initials are cut to at most three characters.
@@ -467,13 +467,13 @@ namespace Matchday
             st.backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Contain));
             st.backgroundPositionX = new StyleBackgroundPosition(new BackgroundPosition(BackgroundPositionKeyword.Center));
             // A silhueta de fallback assenta na base da caixa.
-            st.backgroundPositionY = new StyleBackgroundPosition(new BackgroundPosition(escudoFallback ? BackgroundPositionKeyword.Bottom : BackgroundPositionKeyword.Center));
+            st.backgroundPositionY = new StyleBackgroundPosition(new BackgroundPosition(silhueta ? BackgroundPositionKeyword.Bottom : BackgroundPositionKeyword.Center));
             st.backgroundRepeat = new StyleBackgroundRepeat(new BackgroundRepeat(Repeat.NoRepeat, Repeat.NoRepeat));
             // With no tint, white leaves the texture unchanged.
             st.unityBackgroundImageTintColor = cor ?? Color.white;
 
             var plate = Expr.Dic(e.Base.GetValueOrDefault("plate"));
-            if (plate != null && comp)
+            if (plate != null && escudo)
             {
                 bool sempre = Expr.Verdade(plate.GetValueOrDefault("always"));
                 Color? fundoFinal = null;

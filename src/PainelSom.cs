@@ -290,12 +290,12 @@ internal static class PainelSom
         // The panel stays above if that space fits it plus 10px, or if the space above is at least
         // as large as the space below. With a 200px panel: above 150 and below 100 keeps it above;
         // above 150 and below 400 moves it below.
-        var dentro = cima >= altPainel + 10f || cima >= baixo;
-        if (dentro == _emCima) return;
-        _emCima = dentro;
+        var ficaEmCima = cima >= altPainel + 10f || cima >= baixo;
+        if (ficaEmCima == _emCima) return;
+        _emCima = ficaEmCima;
 
         var st = _painel.style;
-        if (dentro)
+        if (ficaEmCima)
         {
             // volta para cima do card
             st.top = new StyleLength(StyleKeyword.Auto);

@@ -217,23 +217,23 @@ namespace Matchday
 
                     var esc = new Dictionary<string, string>();
                     var comp = new Dictionary<string, string>();
-                    var pastasComCarimbo = new List<string>();
+                    var pastasFaces = new List<string>();
                     var rostos = new Dictionary<string, string>();
                     var escConfig = new Dictionary<string, string>();
                     var compConfig = new Dictionary<string, string>();
                     // Finds folders named "faces" at depth 1 and 2, plus "faces" children of
                     // depth-2 folders. These enumerations have no local catch, so an access error
                     // here aborts the whole index.
-                    foreach (var dizer in Directory.EnumerateDirectories(raiz))
+                    foreach (var nivel1 in Directory.EnumerateDirectories(raiz))
                     {
-                        if (Path.GetFileName(dizer).Equals("faces", StringComparison.OrdinalIgnoreCase)) pastasComCarimbo.Add(dizer);
-                        foreach (var eventId in Directory.EnumerateDirectories(dizer))
+                        if (Path.GetFileName(nivel1).Equals("faces", StringComparison.OrdinalIgnoreCase)) pastasFaces.Add(nivel1);
+                        foreach (var nivel2 in Directory.EnumerateDirectories(nivel1))
                         {
-                            if (Path.GetFileName(eventId).Equals("faces", StringComparison.OrdinalIgnoreCase)) pastasComCarimbo.Add(eventId);
+                            if (Path.GetFileName(nivel2).Equals("faces", StringComparison.OrdinalIgnoreCase)) pastasFaces.Add(nivel2);
                             try
                             {
-                                foreach (var variacao in Directory.EnumerateDirectories(eventId, "faces"))
-                                    pastasComCarimbo.Add(variacao);
+                                foreach (var faces in Directory.EnumerateDirectories(nivel2, "faces"))
+                                    pastasFaces.Add(faces);
                             }
                             catch { }
                         }
@@ -272,7 +272,7 @@ namespace Matchday
                     var pastas = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     // The HashSet dedupes folders reached twice, for example a depth-2 "faces"
                     // inside a depth-1 "faces".
-                    var fila = new Queue<string>(pastasComCarimbo);
+                    var fila = new Queue<string>(pastasFaces);
                     while (fila.Count > 0)
                     {
                         var dir = fila.Dequeue();
@@ -294,11 +294,11 @@ namespace Matchday
                         foreach (var kv in rostos) RostosConfig[kv.Key] = kv.Value;
                         foreach (var kv in esc) Escudos[kv.Key] = kv.Value;
                         foreach (var kv in comp) Competicoes[kv.Key] = kv.Value;
-                        PastasRostos.AddRange(pastasComCarimbo);
+                        PastasRostos.AddRange(pastasFaces);
                     }
                     // Set only after publishing, so readers that see true find the maps filled.
                     _indexado = true;
-                    Plugin.Info($"graphics: {esc.Count} escudos, {comp.Count} logos de competicao, {pastasComCarimbo.Count} pasta(s) de rostos ({rostos.Count} pelo config.xml) em {raiz}");
+                    Plugin.Info($"graphics: {esc.Count} escudos, {comp.Count} logos de competicao, {pastasFaces.Count} pasta(s) de rostos ({rostos.Count} pelo config.xml) em {raiz}");
                 }
                 catch (Exception ex) { Plugin.Aviso("graphics: " + ex.Message); }
             });

@@ -21,7 +21,7 @@ internal static class Valor
         var lista = valor.Get()?.TryCast<Il2CppSystem.Collections.Generic.List<TypedValue>>();
         if (lista == null) return null;
 
-        var copia = new System.Collections.Generic.List<TypedValue>(lista.Count);
+        var copia = new List<TypedValue>(lista.Count);
         for (var i = 0; i < lista.Count; i++) copia.Add(TypedValue.CreateCopyFrom(lista[i]));
         return copia;
     }
@@ -56,14 +56,14 @@ internal static class Valor
 
         try
         {
-            var sintoma = Encoding.ASCII.GetBytes("Click to view ");
+            var marca = Encoding.ASCII.GetBytes("Click to view ");
             for (var quartetos = 8; quartetos <= texto.Length; quartetos += 4)
             {
                 byte[] bytes;
                 try { bytes = Convert.FromBase64String(texto[..quartetos]); }
                 catch { continue; }
 
-                var at = Procurar(bytes, sintoma);
+                var at = Procurar(bytes, marca);
                 if (at >= 4)
                 {
                     var len = BitConverter.ToInt32(bytes, at - 4);
