@@ -65,7 +65,7 @@ internal static class Atualizador
     private static HttpClient CriarCliente()
     {
         var c = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
-        c.DefaultRequestHeaders.UserAgent.ParseAdd("FMObretixMatchday/1.0.6");
+        c.DefaultRequestHeaders.UserAgent.ParseAdd("FMObretixMatchday/" + Plugin.Versao);
         return c;
     }
 
@@ -116,7 +116,7 @@ internal static class Atualizador
         // Version compares numerically, so 1.0.10 counts as newer than 1.0.6, which a string
         // comparison would get wrong. An equal or older published version is ignored, so the same
         // version is never reinstalled.
-        if (!Version.TryParse("1.0.6", out var atual) || daRede <= atual) return null; // nada novo
+        if (!Version.TryParse(Plugin.Versao, out var atual) || daRede <= atual) return null; // nada novo
 
         // Validação ANTES de baixar: sem isso, uma URL fora da base seria banda
         // gasta para ser rejeitada depois.
@@ -218,7 +218,7 @@ internal static class Atualizador
         var raiz = Pasta;
         var novos = new List<string>();
 
-        using (var z = new System.IO.Compression.ZipArchive(new MemoryStream(zip), System.IO.Compression.ZipArchiveMode.Read))
+        using (var z = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read))
         {
             foreach (var entry in z.Entries)
             {
@@ -230,7 +230,7 @@ internal static class Atualizador
                 // that are not a plain file name are skipped.
                 if (relativo.Length == 0 || relativo.Contains('/') || relativo != Path.GetFileName(relativo)) continue; // sem subpastas nem path traversal
                 if (!relativo.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
-                    && !relativo.Equals("matchday.pak", StringComparison.OrdinalIgnoreCase)) continue;
+                    && !relativo.Equals(Pacote.Arquivo, StringComparison.OrdinalIgnoreCase)) continue;
 
                 var alvo = Path.Combine(raiz, relativo);
                 // The file is extracted beside the target as .new, so nothing live is touched
@@ -296,7 +296,7 @@ internal static class Atualizador
         try
         {
             // Without the pak, the old folders are kept so the data stays available.
-            if (!File.Exists(Path.Combine(Pasta, "matchday.pak"))) return;
+            if (!File.Exists(Path.Combine(Pasta, Pacote.Arquivo))) return;
             foreach (var pasta in PastasAntigas)
                 ApagarPasta(Path.Combine(Pasta, pasta));
         }

@@ -3,14 +3,15 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using UnityEngine;
 
 namespace Matchday
 {
     internal static class Expr
     {
-        private static readonly System.Text.RegularExpressions.Regex Compare = new(@"^([\w.]+)\s*(==|!=)\s*(.*)$", System.Text.RegularExpressions.RegexOptions.Compiled);
-        private static readonly System.Text.RegularExpressions.Regex Braces = new(@"\{([^}]+)\}", System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly Regex Compare = new(@"^([\w.]+)\s*(==|!=)\s*(.*)$", RegexOptions.Compiled);
+        private static readonly Regex Braces = new(@"\{([^}]+)\}", RegexOptions.Compiled);
 
         public static object LerJson(string json)
         {

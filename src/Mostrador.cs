@@ -27,7 +27,7 @@ namespace Matchday
         public static bool Tocando => _roteiro != null;
         public static bool Livre => _roteiro == null && Fila.Count == 0;
 
-        /// <summary>Adiciona um gol ao fim da fila (chamado pela ponte).</summary>
+        /// <summary>Adiciona um gol ao fim da fila (chamado pelo motor, pela tecla de teste e pela demonstração).</summary>
         public static void Enfileirar(Dictionary<string, object> gol)
         {
             // At 60 queued goals, the oldest is dropped to make room, so the newest always gets
@@ -108,7 +108,7 @@ namespace Matchday
             _camada = null;
         }
 
-        /// <summary>Chamado todo frame pelo patch de update da tela.</summary>
+        /// <summary>Chamado todo frame pelo Monitor.</summary>
         public static void Atualizar()
         {
             // In edit mode nothing advances. Queued goals keep aging on unscaledTime and may be
@@ -377,7 +377,7 @@ namespace Matchday
             var mx = (float)Expr.Num(defaults.GetValueOrDefault("x"), 60);
             var my = (float)Expr.Num(defaults.GetValueOrDefault("y"), 60);
             // Size is clamped to 0.4–1.5 whatever the config holds.
-            var escala = Mathf.Clamp(Plugin.CfgTamanho.Value, 0.4f, 1.5f);
+            var escala = Mathf.Clamp(Plugin.CfgTamanho.Value, Posicao.TamMin, Posicao.TamMax);
             ancora.style.scale = new StyleScale(new Scale(new Vector3(escala, escala, 1)));
             // The origin sits on the anchored corner so CfgTamanho scaling keeps that corner
             // fixed. For example, "bl" gives (0%, 100%).

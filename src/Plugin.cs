@@ -217,7 +217,7 @@ namespace Matchday
         static float _x, _y, _tam, _inicioX, _inicioY;
         static float _inicioTam;
         static float _larguraInicio;
-        const float TamMin = 0.4f, TamMax = 1.5f;
+        internal const float TamMin = 0.4f, TamMax = 1.5f;
 
         public static void Alternar()
         {

@@ -20,7 +20,7 @@ namespace Matchday
         /// <summary>
         /// "$name" resolves through the skin's colors. An unknown name passes null on to Cores.Ler.
         /// </summary>
-        public System.Nullable<UnityEngine.Color> Cor(object v) { var s = Expr.Str(v); if (s.StartsWith("$")) s = CoresSkin.TryGetValue(s.Substring(1), out var c) ? c : null; return Cores.Ler(s); }
+        public UnityEngine.Color? Cor(object v) { var s = Expr.Str(v); if (s.StartsWith("$")) s = CoresSkin.TryGetValue(s.Substring(1), out var c) ? c : null; return Cores.Ler(s); }
         public Dictionary<string, string> FontesSkin = new Dictionary<string, string>();
         /// familia: alias (seção "fonts" do skin.json) -> arquivo; sem alias, a própria chave.
         public string Fonte(string chave) { return string.IsNullOrEmpty(chave) ? null : (FontesSkin.TryGetValue(chave, out var f) ? f : chave); }
@@ -115,7 +115,7 @@ namespace Matchday
         }
 
         /// Textos da skin com os do idioma por cima (exceto "competition").
-        public static System.Collections.Generic.Dictionary<string, string> Textos(Skin s)
+        public static Dictionary<string, string> Textos(Skin s)
         {
             var d = s.Textos();
             // "competition" is left as the skin defines it.
