@@ -268,30 +268,30 @@ internal static class Animacao
             Valor(0, 0.12f, k => { e.Op = 1f - k; Refletir(e); });
         }
         var len = 0f;
-        foreach (var a in banners)
+        foreach (var faixa in banners)
         {
-            var e = Expr.Dic(a.Anim!.GetValueOrDefault("goal"));
+            var animGol = Expr.Dic(faixa.Anim!.GetValueOrDefault("goal"));
             // FaseGolFim hides the banner when its exit ends, so it is made visible again here.
-            a.El.style.visibility = Visibility.Visible;
-            var dur = Tocar(a, e);
-            foreach (var c in a.Todos())
-                if (c != a && Expr.Dic(c.Anim?.GetValueOrDefault("in")) is { } ina)
+            faixa.El.style.visibility = Visibility.Visible;
+            var dur = Tocar(faixa, animGol);
+            foreach (var c in faixa.Todos())
+                if (c != faixa && Expr.Dic(c.Anim?.GetValueOrDefault("in")) is { } ina)
                     dur = Math.Max(dur, Tocar(c, ina));
             // hold, 1.5 s by default, is added after the longest animation of the banner.
-            len = Math.Max(len, dur + (float)Expr.Num(e!.GetValueOrDefault("hold"), 1.5));
+            len = Math.Max(len, dur + (float)Expr.Num(animGol!.GetValueOrDefault("hold"), 1.5));
         }
         return len;
     }
     public static float FaseGolFim(Elem raiz)
     {
         float len = 0f;
-        foreach (var a in raiz.Todos().Where(e => e.Banner).ToList())
+        foreach (var faixa in raiz.Todos().Where(e => e.Banner).ToList())
         {
             // Saida da faixa: goal.out, ou por padrao 0.3s para a direita sem deslocamento.
-            var e = Expr.Dic(Expr.Valor(a.Anim, "goal.out")) ?? new Dictionary<string, object?>
+            var animSaida = Expr.Dic(Expr.Valor(faixa.Anim, "goal.out")) ?? new Dictionary<string, object?>
             { ["to"] = "right", ["dist"] = 0.0, ["dur"] = 0.3 };
             // The banner stays hidden after its exit.
-            len = Math.Max(len, Tocar(a, e, 0, true, () => { a.El.style.visibility = Visibility.Hidden; }));
+            len = Math.Max(len, Tocar(faixa, animSaida, 0, true, () => { faixa.El.style.visibility = Visibility.Hidden; }));
         }
         // Os elementos escondidos no gol voltam crescendo com um leve overshoot.
         foreach (var e in raiz.Todos().Where(e => Expr.Verdade(Expr.Valor(e.Anim, "goal.hide"))).ToList())

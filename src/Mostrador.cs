@@ -88,16 +88,16 @@ namespace Matchday
             var elems = Desenho.Desenhar(skin.Dados.GetValueOrDefault("goalCard"), ctx, skin);
             var card = elems.FirstOrDefault();
             if (card == null) return null;
-            var el = Posicionar(palco, card.El, null);
+            var ancora = Posicionar(palco, card.El, null);
             // The preview is shown at once, with no entry animation. It stays until FimFixo or
             // Interromper.
-            el.style.opacity = 1f;
+            ancora.style.opacity = 1f;
             var raiz = _camada.parent;
             // Same scale as Palco: 1440 px of height gives 1.333. It falls back to 1 while the
             // layout is not ready.
             var esc = raiz != null && !float.IsNaN(raiz.layout.height) && raiz.layout.height >= 10
                 ? raiz.layout.height / 1080f : 1f;
-            return (_camada, el, esc);
+            return (_camada, ancora, esc);
         }
 
         /// <summary>Fim do preview: tira a camada da tela.</summary>
@@ -140,9 +140,9 @@ namespace Matchday
             if (Animacao.Agora < _ate) return;
             try
             {
-                var m = Medidor.Agora();
+                var inicio = Medidor.Agora();
                 var avancou = _roteiro.MoveNext();
-                Medidor.Fim("gol na tela (passo)", m);
+                Medidor.Fim("gol na tela (passo)", inicio);
                 // Each yielded value is a wait, in Animacao time, before the next step. A yield of
                 // 0 resumes on a later update, never in the same one.
                 if (avancou) _ate = Animacao.Agora + _roteiro.Current;
@@ -194,12 +194,12 @@ namespace Matchday
             if (card != null)
             {
                 Animacao.PrepararInicio(card);
-                var el = Posicionar(palco, card.El, Expr.Dic(place.GetValueOrDefault("card")));
+                var ancora = Posicionar(palco, card.El, Expr.Dic(place.GetValueOrDefault("card")));
                 // Two empty steps keep the anchor at opacity 0 from Posicionar for at least two
                 // updates after it joins the stage, before it is shown.
                 yield return 0f;
                 yield return 0f;
-                el.style.opacity = 1f;
+                ancora.style.opacity = 1f;
                 yield return Animacao.Entrar(card);
                 Som.Tocar();
                 yield return Animacao.FaseGol(card);
@@ -223,7 +223,7 @@ namespace Matchday
                 // Com mais gol na fila o card sai ja, para o seguinte entrar logo.
                 yield return Fila.Count > 0 ? 1f : (float)Expr.Num(tl.GetValueOrDefault("hold"), 4);
                 yield return Animacao.Sair(card);
-                el.RemoveFromHierarchy();
+                ancora.RemoveFromHierarchy();
             }
             // 2) Mata-mata: o confronto entra, reordena, fica e sai; depois encerra.
             if (Expr.Verdade(ctx.GetValueOrDefault("knockout")))
@@ -233,16 +233,16 @@ namespace Matchday
                 if (tie != null)
                 {
                     Animacao.PrepararInicio(tie);
-                    var el = Posicionar(palco, tie.El, null);
+                    var ancora = Posicionar(palco, tie.El, null);
                     yield return 0f;
                     yield return 0f;
-                    el.style.opacity = 1f;
+                    ancora.style.opacity = 1f;
                     yield return Animacao.Entrar(tie);
                     yield return Animacao.Reordenar(tie);
                     yield return Animacao.Depois(tie);
                     yield return Fila.Count > 0 ? 1f : (float)Expr.Num(tl.GetValueOrDefault("tieHold"), 4);
                     yield return Animacao.Sair(tie);
-                    el.RemoveFromHierarchy();
+                    ancora.RemoveFromHierarchy();
                 }
                 yield return (float)Expr.Num(tl.GetValueOrDefault("gap"), 0.6);
                 // A knockout goal ends here, so the table never follows a knockout tie.
@@ -261,16 +261,16 @@ namespace Matchday
                 {
                     Animacao.PrepararInicio(tabela);
                     // A skin without a table placement reuses the card's placement.
-                    var el = Posicionar(palco, tabela.El, Expr.Dic(place.GetValueOrDefault("table")) ?? Expr.Dic(place.GetValueOrDefault("card")));
+                    var ancora = Posicionar(palco, tabela.El, Expr.Dic(place.GetValueOrDefault("table")) ?? Expr.Dic(place.GetValueOrDefault("card")));
                     yield return 0f;
                     yield return 0f;
-                    el.style.opacity = 1f;
+                    ancora.style.opacity = 1f;
                     yield return Animacao.Entrar(tabela);
                     yield return Animacao.Reordenar(tabela);
                     yield return Animacao.Depois(tabela);
                     yield return (float)Expr.Num(tl.GetValueOrDefault("tableHold"), 6);
                     yield return Animacao.Sair(tabela);
-                    el.RemoveFromHierarchy();
+                    ancora.RemoveFromHierarchy();
                 }
             }
             yield return (float)Expr.Num(tl.GetValueOrDefault("gap"), 0.6);

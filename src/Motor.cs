@@ -185,7 +185,7 @@ sealed class Motor
         _raiz.Pedir("continue.State", v => _posJogo = Valor.Texto(v) == "FullTimeTeamTalk");
     }
 
-    /// <summary>desliga tudo do que pedi (partida terminou, troca de jogo, desligar o mod)</summary>
+    /// <summary>desliga tudo do que pedi (troca de motor, ou motor que não ligou)</summary>
     public void Desligar()
     {
         _raiz.Limpar();
@@ -223,7 +223,8 @@ sealed class Motor
 
     static bool Iguais(List<TypedValue> a, IReadOnlyList<TypedValue> b)
     {
-        // A null cached list never matches, so the first list is always processed.
+        // A null list never matches, nor one of another length, so the first list is always
+        // processed.
         if (a == null || a.Count != b.Count) return false;
         for (int i = 0; i < a.Count; i++)
         {
@@ -259,9 +260,9 @@ sealed class Motor
             if (tinha && EmPartida) EncerrarGols("rodada indisponível");
             return;
         }
-        var chaves = _partidas.Select(p => p.Valor).ToList();
+        var atuais = _partidas.Select(p => p.Valor).ToList();
         // Same items in the same order: the reads in place keep their values.
-        if (Iguais(lista, chaves)) return; // a mesma rodada chegando de novo
+        if (Iguais(lista, atuais)) return; // a mesma rodada chegando de novo
 
         // Rodada nova (ela pode vir sem jogo ao vivo): solta a antiga
         foreach (var p in _partidas) p.Grupo.Limpar();
@@ -349,14 +350,14 @@ sealed class Motor
         // Once watching has started on the match screen, _comecou stays true until the screen is
         // left, so a status change alone does not end the match view.
         if (_assistindo && Tela.NaPartida) _comecou = true;
-        bool agora = EmPartida;
-        if (_emPartidaAntes && !agora)
+        bool emPartidaAgora = EmPartida;
+        if (_emPartidaAntes && !emPartidaAgora)
         {
             _comecou = false; // saiu da partida: a próxima começa do zero
             EncerrarGols("saiu da tela da partida");
         }
-        _emPartidaAntes = agora;
-        if (!agora) return; // fora da tela da partida: nada é mostrado nem lido
+        _emPartidaAntes = emPartidaAgora;
+        if (!emPartidaAgora) return; // fora da tela da partida: nada é mostrado nem lido
 
         if (UnityEngine.Time.unscaledTime >= _proximaFoto)
         {
@@ -447,9 +448,9 @@ sealed class Motor
     /// <summary>
     /// Cada minuto de cada lance (lance sem minuto legível entra com -1).
     /// </summary>
-    static IEnumerable<(Dictionary<string, string> D, string Como, double Min)> Minutos(IEnumerable<Dictionary<string, string>> linhas)
+    static IEnumerable<(Dictionary<string, string> D, string Como, double Min)> Minutos(IEnumerable<Dictionary<string, string>> lances)
     {
-        foreach (var d in linhas)
+        foreach (var d in lances)
         {
             bool achou = false;
             foreach (Match m in Regex.Matches(d.GetValueOrDefault("time") ?? "", @"(\d+)(?:\+(\d+))?'"))
@@ -625,8 +626,8 @@ sealed class Motor
         var lista = Valor.Lista(valor);
         if (lista == null) return;
         // Mesmo conteúdo: a tabela do cache já é a mesma, não há o que tocar.
-        var chaves = _linhas.Select(l => l.Valor).ToList();
-        if (Iguais(lista, chaves)) return;
+        var atuais = _linhas.Select(l => l.Valor).ToList();
+        if (Iguais(lista, atuais)) return;
         // A shorter table rebuilds every row. Otherwise changed rows are repointed in place with
         // Trocar and extra rows are appended with their own reads.
         if (lista.Count < _linhas.Count)
@@ -661,25 +662,25 @@ sealed class Motor
     List<Dictionary<string, string>> Tabela()
     {
         // Rows without a readable position sort last (999).
-        var d = _linhas.Select(l => new Dictionary<string, string>(l.V)).OrderBy(d => Numero(d, "pos") ?? 999).ToList();
+        var foto = _linhas.Select(l => new Dictionary<string, string>(l.V)).OrderBy(d => Numero(d, "pos") ?? 999).ToList();
         // Only a table whose every row has position, team id and points counts; a partial read
         // returns the previous complete table.
-        if (d.Count > 0 && d.All(d => d.ContainsKey("pos") && d.ContainsKey("team.id") && d.ContainsKey("pts")))
+        if (foto.Count > 0 && foto.All(d => d.ContainsKey("pos") && d.ContainsKey("team.id") && d.ContainsKey("pts")))
         {
             // A snapshot is added only when a team's position, points or goals for change; other
             // fields changing alone never add one.
-            string assinatura = string.Join("|", d.Select(d => $"{d["team.id"]}:{d["pos"]}:{d["pts"]}:{d.GetValueOrDefault("gf")}"));
+            string assinatura = string.Join("|", foto.Select(d => $"{d["team.id"]}:{d["pos"]}:{d["pts"]}:{d.GetValueOrDefault("gf")}"));
             if (assinatura != _assinatura)
             {
                 _assinatura = assinatura;
-                _historico.Add(d);
+                _historico.Add(foto);
                 // At most 12 snapshots are kept, the oldest dropped first.
                 if (_historico.Count > 12) _historico.RemoveAt(0);
                 // Set only by the first complete table after _inicio was cleared by a new or empty
                 // round.
-                _inicio ??= d; // a primeira tabela desta rodada
+                _inicio ??= foto; // a primeira tabela desta rodada
             }
-            _ultimaCompleta = d;
+            _ultimaCompleta = foto;
         }
         return _ultimaCompleta;
     }
@@ -688,15 +689,15 @@ sealed class Motor
     /// A tabela como estava antes de o time ter marcado: a foto mais recente do histórico
     /// em que ele tinha menos gols a favor do que agora.
     /// </summary>
-    List<Dictionary<string, string>> TabelaAntesDoGol(string time, List<Dictionary<string, string>> depois)
+    List<Dictionary<string, string>> TabelaAntesDoGol(string idTime, List<Dictionary<string, string>> depois)
     {
         // With no readable goals for the team, this returns null and the caller uses the goal-time
         // table.
-        int? gf = Numero(depois.FirstOrDefault(r => Valor.Id(r.GetValueOrDefault("team.id")) == time), "gf");
+        int? gf = Numero(depois.FirstOrDefault(r => Valor.Id(r.GetValueOrDefault("team.id")) == idTime), "gf");
         if (gf == null) return null;
         for (int i = _historico.Count - 1; i >= 0; i--)
         {
-            var d = _historico[i].FirstOrDefault(r => Valor.Id(r.GetValueOrDefault("team.id")) == time);
+            var d = _historico[i].FirstOrDefault(r => Valor.Id(r.GetValueOrDefault("team.id")) == idTime);
             if (d != null && Numero(d, "gf") is { } a && a < gf.Value) return _historico[i];
         }
         return null;
