@@ -48,14 +48,14 @@ internal static class ChamadaNativa
         try
         {
             // ReadOnlySpan<char>: ponteiro do texto e tamanho
-            var g = stackalloc byte[16];
-            *(nint*)g = texto;
-            *(int*)(g + 8) = caminho.Length;
+            var trecho = stackalloc byte[16];
+            *(nint*)trecho = texto;
+            *(int*)(trecho + 8) = caminho.Length;
 
             var cru = new Il2CppSystem.Object();
             vivos.Add(cru);
             var args = stackalloc void*[3];
-            args[0] = g;
+            args[0] = trecho;
             args[1] = IL2CPP.Il2CppObjectBaseToPtrNotNull(cru);
             args[2] = IL2CPP.Il2CppObjectBaseToPtrNotNull(callback);
 
@@ -72,15 +72,15 @@ internal static class ChamadaNativa
         try
         {
             // ReadOnlySpan<char>: ponteiro do texto e tamanho
-            var g = stackalloc byte[16];
-            *(nint*)g = texto;
-            *(int*)(g + 8) = caminho.Length;
+            var trecho = stackalloc byte[16];
+            *(nint*)trecho = texto;
+            *(int*)(trecho + 8) = caminho.Length;
 
             // nenhuma opção de nó nem de gravação
             NodeFlags opcoesNo = 0;
             SetFlags opcoesSet = 0;
             var args = stackalloc void*[4];
-            args[0] = g;
+            args[0] = trecho;
             args[1] = IL2CPP.Il2CppObjectBaseToPtrNotNull(valor);
             args[2] = &opcoesNo;
             args[3] = &opcoesSet;

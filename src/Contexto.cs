@@ -129,7 +129,7 @@ namespace Matchday
             // If the aggregate is smaller than this match's score on either side, it does not yet
             // include this match, so both of this match's scores are added. Example: match 2-1
             // with aggregate 1-3 becomes 3-4.
-            if (ah < hs || aa < ax) { ah += hs; aa += ax; } // não cresceu com este gol: o backend não somou
+            if (ah < hs || aa < ax) { ah += hs; aa += ax; } // não cresceu com este gol: o jogo não somou
             Plugin.Info($"mata-mata: jogo {hs}-{ax}, agregado {ah}-{aa} (do jogo: {Expr.Str(comp.GetValueOrDefault("aggHome"))}-{Expr.Str(comp.GetValueOrDefault("aggAway"))})");
             // The first-leg goals are the aggregate minus this match. With aggregate 3-4 and match
             // 2-1, this home team had 1 and this away team had 3, and leg1 swaps the venues.
@@ -178,18 +178,18 @@ namespace Matchday
 
         // "A. Costa Lima" -> "Costa Lima"; sem a inicial abreviada, a última palavra.
         // Sem `surname`, vale o nome.
-        private static string Sobrenome(string curto, string nome)
+        private static string Sobrenome(string informado, string nome)
         {
-            if (curto.Length == 0) curto = nome;
-            int i = curto.IndexOf(". ", StringComparison.Ordinal);
+            if (informado.Length == 0) informado = nome;
+            int i = informado.IndexOf(". ", StringComparison.Ordinal);
             // An abbreviation counts only if ". " sits at index 1 to 3, which covers one to three
             // leading characters. "A. Costa Lima" gives "Costa Lima".
-            if (i > 0 && i <= 3) return curto[(i + 2)..].Trim();
-            curto = curto.Trim();
-            int sp = curto.LastIndexOf(' ');
+            if (i > 0 && i <= 3) return informado[(i + 2)..].Trim();
+            informado = informado.Trim();
+            int sp = informado.LastIndexOf(' ');
             // The text is already trimmed, so a space is never at index 0. A single word comes
             // back whole.
-            return sp > 0 ? curto[(sp + 1)..] : curto;
+            return sp > 0 ? informado[(sp + 1)..] : informado;
         }
 
         // As linhas de uma tabela: só as que chegam como dicionário.

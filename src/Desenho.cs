@@ -90,14 +90,14 @@ namespace Matchday
             // "when" entries are applied in order, so a later passing entry overrides keys set by
             // an earlier one. Binding runs after the merge, so expressions inside "when" styles
             // are resolved too.
-            var e = new Dictionary<string, object>(Expr.Dic(no.GetValueOrDefault("style")) ?? new());
+            var estilo = new Dictionary<string, object>(Expr.Dic(no.GetValueOrDefault("style")) ?? new());
             foreach (var wObj in Expr.Lista(no.GetValueOrDefault("when")) ?? new List<object>())
             {
                 var w = Expr.Dic(wObj);
                 if (w != null && Expr.Condicao(w.GetValueOrDefault("if"), escopo))
-                    foreach (var kv in Expr.Dic(w.GetValueOrDefault("style")) ?? new()) e[kv.Key] = kv.Value;
+                    foreach (var kv in Expr.Dic(w.GetValueOrDefault("style")) ?? new()) estilo[kv.Key] = kv.Value;
             }
-            return Expr.Dic(Expr.Ligar(e, escopo));
+            return Expr.Dic(Expr.Ligar(estilo, escopo));
         }
 
         // ---------- estilo em C#: dicionário do JSON no dialeto do UI Toolkit ----------
@@ -151,7 +151,7 @@ namespace Matchday
             // When novo is true only keys present in the dictionary are written. Otherwise every
             // property is rewritten, so a key missing from a flash or base style resets that
             // property.
-            bool hx(string k) => !novo || s.ContainsKey(k);
+            bool escreve(string k) => !novo || s.ContainsKey(k);
             (float, Color) borda(string k)
             {
                 var b = Expr.Dic(s.GetValueOrDefault(k)) ?? Expr.Dic(s.GetValueOrDefault("border"));
@@ -161,7 +161,7 @@ namespace Matchday
             }
 
             var abs = Expr.Dic(s.GetValueOrDefault("abs"));
-            if (hx("abs"))
+            if (escreve("abs"))
             {
                 st.position = abs != null ? Position.Absolute : Position.Relative;
                 st.left = abs != null && abs.ContainsKey("l") ? new StyleLength(F(abs["l"])) : new StyleLength(StyleKeyword.Null);
@@ -171,38 +171,38 @@ namespace Matchday
             }
             // flexShrink is written on every call, and becomes 0 when "shrink" is absent.
             st.flexShrink = F(s.GetValueOrDefault("shrink"));
-            if (hx("grow")) st.flexGrow = F(s.GetValueOrDefault("grow"));
+            if (escreve("grow")) st.flexGrow = F(s.GetValueOrDefault("grow"));
             // Any value other than "row" gives a column.
-            if (hx("dir")) st.flexDirection = Expr.Str(s.GetValueOrDefault("dir")) == "row" ? FlexDirection.Row : FlexDirection.Column;
-            if (hx("w")) st.width = Tam(s.GetValueOrDefault("w"));
-            if (hx("h")) st.height = Tam(s.GetValueOrDefault("h"));
-            if (hx("minW")) st.minWidth = Tam(s.GetValueOrDefault("minW"));
-            if (hx("minH")) st.minHeight = Tam(s.GetValueOrDefault("minH"));
-            if (hx("align") && e.Tipo != "text")    // no texto, align é o alinhamento do próprio texto
+            if (escreve("dir")) st.flexDirection = Expr.Str(s.GetValueOrDefault("dir")) == "row" ? FlexDirection.Row : FlexDirection.Column;
+            if (escreve("w")) st.width = Tam(s.GetValueOrDefault("w"));
+            if (escreve("h")) st.height = Tam(s.GetValueOrDefault("h"));
+            if (escreve("minW")) st.minWidth = Tam(s.GetValueOrDefault("minW"));
+            if (escreve("minH")) st.minHeight = Tam(s.GetValueOrDefault("minH"));
+            if (escreve("align") && e.Tipo != "text")    // no texto, align é o alinhamento do próprio texto
                 st.alignItems = Alinha(Expr.Str(s.GetValueOrDefault("align")), Align.Stretch);
-            if (hx("justify")) st.justifyContent = Justifica(Expr.Str(s.GetValueOrDefault("justify")));
+            if (escreve("justify")) st.justifyContent = Justifica(Expr.Str(s.GetValueOrDefault("justify")));
             // A missing or unknown "self" falls back to Auto.
-            if (hx("self")) st.alignSelf = s.ContainsKey("self") ? Alinha(Expr.Str(s["self"]), Align.Auto) : Align.Auto;
+            if (escreve("self")) st.alignSelf = s.ContainsKey("self") ? Alinha(Expr.Str(s["self"]), Align.Auto) : Align.Auto;
 
             // Text elements always write padding and margin, getting zeros when the style gives
             // none.
-            if (hx("pad") || e.Tipo == "text")
+            if (escreve("pad") || e.Tipo == "text")
             {
                 var pd = Quatro(s.GetValueOrDefault("pad")) ?? new float[4];
                 st.paddingTop = pd[0]; st.paddingRight = pd[1]; st.paddingBottom = pd[2]; st.paddingLeft = pd[3];
             }
-            if (hx("m") || e.Tipo == "text")
+            if (escreve("m") || e.Tipo == "text")
             {
                 var mg = Quatro(s.GetValueOrDefault("m")) ?? new float[4];
                 st.marginTop = mg[0]; st.marginRight = mg[1]; st.marginBottom = mg[2]; st.marginLeft = mg[3];
             }
             // A plate or initials placeholder keeps the round corners set in Imagem.
-            if (hx("radius") && !e.Placa)
+            if (escreve("radius") && !e.Placa)
             {
                 var r4 = Quatro(s.GetValueOrDefault("radius")) ?? new float[4];
                 st.borderTopLeftRadius = r4[0]; st.borderTopRightRadius = r4[1]; st.borderBottomRightRadius = r4[2]; st.borderBottomLeftRadius = r4[3];
             }
-            if (hx("border") || hx("bt") || hx("br") || hx("bb") || hx("bl"))
+            if (escreve("border") || escreve("bt") || escreve("br") || escreve("bb") || escreve("bl"))
             {
                 var (wt, ct) = borda("bt"); var (wr, cr) = borda("br"); var (wb, cb) = borda("bb"); var (wl, cl) = borda("bl");
                 st.borderTopWidth = wt; st.borderTopColor = ct;
@@ -213,12 +213,12 @@ namespace Matchday
             // OpBase is recomputed on every apply. The final opacity is OpBase times Op, and it is
             // also written when no key is present but Op is not 1.
             e.OpBase = s.ContainsKey("opacity") ? F(s["opacity"], 1f) : 1f;
-            if (hx("opacity") || e.Op != 1f) st.opacity = e.OpBase * e.Op;
-            if (hx("overflow")) st.overflow = Expr.Str(s.GetValueOrDefault("overflow")) == "hidden" ? Overflow.Hidden : Overflow.Visible;
-            if (hx("rotate"))
+            if (escreve("opacity") || e.Op != 1f) st.opacity = e.OpBase * e.Op;
+            if (escreve("overflow")) st.overflow = Expr.Str(s.GetValueOrDefault("overflow")) == "hidden" ? Overflow.Hidden : Overflow.Visible;
+            if (escreve("rotate"))
                 st.rotate = s.ContainsKey("rotate") ? new StyleRotate(new Rotate(new Angle(F(s["rotate"]), AngleUnit.Degree))) : new StyleRotate(StyleKeyword.Null);
 
-            if (hx("bg") || hx("grad") || hx("shape"))
+            if (escreve("bg") || escreve("grad") || escreve("shape"))
             {
                 var grad = Expr.Dic(s.GetValueOrDefault("grad"));
                 var bgCor = skin.Cor(s.GetValueOrDefault("bg"));
@@ -479,20 +479,20 @@ namespace Matchday
                 Color? fundoFinal = null;
                 if (sempre)
                 {
-                    var marca = e.Skin.Cor(plate.GetValueOrDefault("color")) ?? Color.white;
+                    var corPlaca = e.Skin.Cor(plate.GetValueOrDefault("color")) ?? Color.white;
                     // With always set, the plate uses its own colour unless the badge's brightness
                     // is within 0.15 of it. In that case it switches to the dark key for a bright
                     // plate colour or the light key for a dark one.
-                    fundoFinal = Math.Abs(e.Img.Brilho - Cores.Brilho(marca)) < 0.15f
-                        ? e.Skin.Cor(Cores.Brilho(marca) > 0.5f ? plate.GetValueOrDefault("dark") : plate.GetValueOrDefault("light")) ?? marca
-                        : marca;
+                    fundoFinal = Math.Abs(e.Img.Brilho - Cores.Brilho(corPlaca)) < 0.15f
+                        ? e.Skin.Cor(Cores.Brilho(corPlaca) > 0.5f ? plate.GetValueOrDefault("dark") : plate.GetValueOrDefault("light")) ?? corPlaca
+                        : corPlaca;
                 }
                 else
                 {
-                    var padrao = e.Skin.Cor(plate.GetValueOrDefault("bg")) ?? Color.gray;
+                    var fundoPlaca = e.Skin.Cor(plate.GetValueOrDefault("bg")) ?? Color.gray;
                     // Without always, a plate is drawn only when the badge's brightness is within
                     // min (default 0.35) of the bg colour. A dark badge gets the light colour.
-                    if (Math.Abs(e.Img.Brilho - Cores.Brilho(padrao)) < F(plate.GetValueOrDefault("min"), 0.35f))
+                    if (Math.Abs(e.Img.Brilho - Cores.Brilho(fundoPlaca)) < F(plate.GetValueOrDefault("min"), 0.35f))
                         fundoFinal = e.Skin.Cor(e.Img.Brilho < 0.5f ? plate.GetValueOrDefault("light") : plate.GetValueOrDefault("dark")) ?? Color.white;
                 }
                 if (fundoFinal.HasValue)

@@ -112,9 +112,9 @@ namespace Matchday
         private static object Filtro(string f, object v)
         {
             // Only the text after the first ':' is used as the argument.
-            var d = f.Split(':');
-            var arg = d.Length > 1 ? d[1] : null;
-            switch (d[0])
+            var partes = f.Split(':');
+            var arg = partes.Length > 1 ? partes[1] : null;
+            switch (partes[0])
             {
                 case "upper": return Str(v).ToUpperInvariant();
                 case "lower": return Str(v).ToLowerInvariant();
@@ -127,8 +127,8 @@ namespace Matchday
                         var c = Cores.Ler(Str(v)) ?? Color.gray;
                         // Scales RGB by the factor (0.5 by default) and keeps alpha, so 0.5 halves
                         // the brightness.
-                        var f2 = arg != null ? (float)Num(arg, 0.5) : 0.5f;
-                        return Cores.Hex(new Color(c.r * f2, c.g * f2, c.b * f2, c.a));
+                        var fator = arg != null ? (float)Num(arg, 0.5) : 0.5f;
+                        return Cores.Hex(new Color(c.r * fator, c.g * fator, c.b * fator, c.a));
                     }
                 case "alpha":
                     {

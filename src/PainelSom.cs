@@ -121,15 +121,15 @@ internal static class PainelSom
 
         _painel.Add(fileiras);
 
-        var cab2 = Caixa();
-        cab2.style.flexDirection = FlexDirection.Row;
-        cab2.style.justifyContent = Justify.SpaceBetween;
-        cab2.style.alignItems = Align.Center;
-        cab2.style.marginTop = 4;
-        cab2.Add(Rotulo(t["volume"], 14f, new Color(1f, 1f, 1f, 0.80f), fonte));
+        var linhaVolume = Caixa();
+        linhaVolume.style.flexDirection = FlexDirection.Row;
+        linhaVolume.style.justifyContent = Justify.SpaceBetween;
+        linhaVolume.style.alignItems = Align.Center;
+        linhaVolume.style.marginTop = 4;
+        linhaVolume.Add(Rotulo(t["volume"], 14f, new Color(1f, 1f, 1f, 0.80f), fonte));
         _valor = Rotulo("", 14f, Amarelo, fonte);
-        cab2.Add(_valor);
-        _painel.Add(cab2);
+        linhaVolume.Add(_valor);
+        _painel.Add(linhaVolume);
 
         // barra de volume
         var barra = Caixa();
@@ -190,7 +190,7 @@ internal static class PainelSom
         Opcoes.Clear();
     }
 
-    // chamados quando o clique cai dentro do painel
+    // chamados a cada evento do ponteiro na camada do posicionamento
     public static bool Apertou(Vector2 p)
     {
         // Returns false so the caller can handle clicks outside the panel.

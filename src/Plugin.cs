@@ -188,13 +188,13 @@ namespace Matchday
         }
 
         // toca um gol de exemplo ao apertar a tecla de teste, nos mesmos arquivos da tela.
-        private static int _exemplo;
+        private static int _proximoExemplo;
         private static void Exemplo()
         {
             var amostras = Pacote.Listar("samples", ".json");
             if (amostras.Count == 0) { Plugin.Aviso("gol de exemplo nao encontrado (samples)"); return; }
             // Each press plays the next sample in turn, wrapping around to the first.
-            string caminho = amostras[_exemplo++ % amostras.Count];
+            string caminho = amostras[_proximoExemplo++ % amostras.Count];
             if (Mostrador.Tocando) Mostrador.Parar();
             var g = Expr.Dic(Expr.LerJson(Pacote.Texto(caminho)));
             Plugin.Info("tocando o gol de exemplo " + Pacote.Nome(caminho));
@@ -274,9 +274,9 @@ namespace Matchday
             var cam = _camada;
             // The sound panel is repositioned whenever either the panel or the card changes size,
             // so it stays below the card.
-            System.Action<GeometryChangedEvent> altura = _ => PainelSom.Reposicionar(cam, _card);
-            _painel.RegisterCallback<GeometryChangedEvent>(altura);
-            _card.RegisterCallback<GeometryChangedEvent>(altura);
+            System.Action<GeometryChangedEvent> reposicionar = _ => PainelSom.Reposicionar(cam, _card);
+            _painel.RegisterCallback<GeometryChangedEvent>(reposicionar);
+            _card.RegisterCallback<GeometryChangedEvent>(reposicionar);
             _aviso = new Label(Texto()) { pickingMode = PickingMode.Ignore };
             var s = _aviso.style;
             s.position = Position.Absolute;
@@ -349,8 +349,8 @@ namespace Matchday
                 return;
             }
             // redimensionar: média dos dois eixos
-            float dx = (d.x - d.y) / 2f;
-            Aplicar(_x, _y, _inicioTam * (_larguraInicio + dx) / _larguraInicio);
+            float delta = (d.x - d.y) / 2f;
+            Aplicar(_x, _y, _inicioTam * (_larguraInicio + delta) / _larguraInicio);
         }
 
         static void Aplicar(float x, float y, float tam)
@@ -389,7 +389,7 @@ namespace Matchday
     }
 
     /// <summary>
-    /// Pré-carga das fontes da skin (fontsSkin), das imagens referenciadas em src e fallbackSrc
+    /// Pré-carga das fontes da skin (seção fonts), das imagens referenciadas em src e fallbackSrc
     /// e dos escudos da rodada, um item por passo.
     /// Verificar checa a rodada a cada 5 s pelo relógio.
     /// </summary>
@@ -417,7 +417,7 @@ namespace Matchday
             _feito = chave;
             var skin = Skins.Para(codigo, competicao);
             if (skin == null) return;
-            // fontes da seção fontsSkin
+            // fontes da seção fonts
             foreach (string f in skin.FontesSkin.Values.Distinct()) Fila.Enqueue(("fonte " + f, () => Recursos.Fonte(f)));
             // imagens referenciadas em src e fallbackSrc
             foreach (var img in Imagens(skin.Dados).Distinct())

@@ -127,9 +127,9 @@ namespace Matchday
         private static string Normal(string s, bool semAcento = true)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            var baixo = semAcento ? s.Normalize(NormalizationForm.FormD) : s;
+            var texto = semAcento ? s.Normalize(NormalizationForm.FormD) : s;
             var sb = new StringBuilder();
-            foreach (var ch in baixo)
+            foreach (var ch in texto)
             {
                 // FormD splits "é" into "e" plus a combining mark, which is dropped. "Série A"
                 // becomes "seriea", or "sériea" when semAcento is false.
@@ -148,14 +148,14 @@ namespace Matchday
             var cod = Valor.Id(codigo);
             if (!string.IsNullOrEmpty(cod) && PorCodigo.TryGetValue(cod, out var doCodigo)) { skin = doCodigo; motivo = "codigo"; }
             // Nome (fallback): primeiro a grafia com acento, depois sem acento.
-            var comp = Normal(competicao, false);
-            var compNorm = Normal(competicao);
-            if (skin == null && compNorm.Length > 0)
+            var compComAcento = Normal(competicao, false);
+            var compSemAcento = Normal(competicao);
+            if (skin == null && compSemAcento.Length > 0)
             {
                 // An exact accented match in any skin beats an accent-insensitive match in an
                 // earlier skin.
-                skin = Lista.FirstOrDefault(s => s.Competicoes.Any(c => Normal(c, false) == comp))
-                    ?? Lista.FirstOrDefault(s => s.Competicoes.Any(c => Normal(c) == compNorm));
+                skin = Lista.FirstOrDefault(s => s.Competicoes.Any(c => Normal(c, false) == compComAcento))
+                    ?? Lista.FirstOrDefault(s => s.Competicoes.Any(c => Normal(c) == compSemAcento));
                 if (skin != null) motivo = "nome";
             }
             if (Anotadas.Add(cod + "|" + competicao)) Plugin.Info($"competicao {competicao} ({cod}): skin {skin?.Id ?? _generica?.Id ?? "-"} (por {motivo})");
